@@ -516,7 +516,7 @@ namespace HSPI_RendarenTuya
                     break;
                 case TuyaDeviceDataPointTypeEnum.Raw:
                     break;
-                case TuyaDeviceDataPointTypeEnum.Bool:
+                case TuyaDeviceDataPointTypeEnum.Boolean:
                     // Bools only get controls when the mode contains "w"; read-only points get
                     // status only.
                     withPairs = tuyaDeviceDataPoint.Mode.Contains("w");
@@ -675,7 +675,7 @@ namespace HSPI_RendarenTuya
                         }
                     }
                     break;
-                case TuyaDeviceDataPointTypeEnum.RgbHsv:
+                case TuyaDeviceDataPointTypeEnum.Colour:
                     TuyaDeviceRgbHsvDataPoint tuyaDeviceRgbHsvDataPoint = tuyaDeviceDataPoint as TuyaDeviceRgbHsvDataPoint;
                     if (tuyaDeviceRgbHsvDataPoint != null)
                     {

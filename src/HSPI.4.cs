@@ -10,7 +10,7 @@ using TuyaSmart;
 using TuyaSmart.Device;
 using TuyaSmart.Device.DataPoints;
 using Newtonsoft.Json;
-using Scheduler.clsJQuery;
+using static Scheduler.clsJQuery;
 using System.Text;
 
 namespace HSPI_RendarenTuya
@@ -436,7 +436,7 @@ namespace HSPI_RendarenTuya
                 var tuyaDeviceFromDeviceMapping = pluginData.DeviceMappings.GetTuyaDevice(deviceId);
                 // GetTuyaDevice on the mappings is assumed to return non-null. A null here throws,
                 // and the catch then returns an empty page.
-                var tuyaDevice = GetTuyaDeviceById(tuyaDeviceFromDeviceMapping.TuyaDeviceId);
+                var tuyaDevice = GetTuyaDeviceById(tuyaDeviceFromDeviceMapping.tuyaDeviceId);
                 if (tuyaDevice == null)
                 {
                     return String.Empty;
@@ -444,7 +444,7 @@ namespace HSPI_RendarenTuya
 
                 // The data point may not be found. In that case tuyaDeviceDataPoint stays null and
                 // the schedule tab lists every schedule point on the device.
-                tuyaDevice.TuyaDeviceDataPoints.TryGetDataPoint(tuyaDeviceFromDeviceMapping.TuyaDataPoint, out var tuyaDeviceDataPoint);
+                tuyaDevice.TuyaDeviceDataPoints.TryGetDataPoint(tuyaDeviceFromDeviceMapping.dataPointIndex, out var tuyaDeviceDataPoint);
 
                 stb.Append(clsPageBuilder.DivStart("dyndialogedit", ""));
                 stb.Append(clsPageBuilder.DivEnd());

@@ -1,6 +1,6 @@
 using HomeSeerAPI;
 using HomeSeerShared;
-using Scheduler.clsJQuery;
+using static Scheduler.clsJQuery;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

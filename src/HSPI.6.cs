@@ -230,7 +230,7 @@ namespace HSPI_RendarenTuya
 				new HashSet<int>()
 			};
 			ISet<int> roots = (ISet<int>)ret[1];
-			foreach (int d in pluginData.DeviceMappings.GetHomeSeerDevicesByDataPointCode(codes, startsWith))
+			foreach (int d in pluginData.DeviceMappings.GetHomeSeerDevicesByDataPointCode(codes, startsWith) ?? EMPTY_INT_SET)
 			{
 				DeviceInfo root = DeviceInfoCache.GetParentDeviceInfo(d);
 				// Devices with no parent info add nothing, so an unmapped code yields only the

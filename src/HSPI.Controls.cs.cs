@@ -3,9 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using HomeSeerAPI;
-using HomeSeerAPI.Enums;
+using static HomeSeerAPI.Enums;
 using HomeSeerAPI.Marshalling;
-using HomeSeerAPI.VSVGPairs;
+using static HomeSeerAPI.VSVGPairs;
 using HomeSeerShared;
 using Newtonsoft.Json.Linq;
 using Scheduler;
@@ -454,7 +454,7 @@ namespace HSPI_RendarenTuya
 				pair.Status = vacumDirectionStatus[i];
 				if (i > 0)
 				{
-					pair.ControlUse = vacumDirectionControlUse[i];
+					pair.ControlUse = (ePairControlUse)vacumDirectionControlUse[i];
 					// Buttons skip entry 0, so entry i is placed at slot i-1, four per row.
 					pair.Render_Location.Row = 1 + (i - 1) / 4;
 					pair.Render_Location.Column = 1 + (i - 1) % 4;
@@ -486,7 +486,7 @@ namespace HSPI_RendarenTuya
 				pair.PairType = VSVGPairType.SingleValue;
 				pair.Value = i;
 				pair.Status = vacumModeStatus[i];
-				pair.ControlUse = vacumModeControlUse[i];
+				pair.ControlUse = (ePairControlUse)vacumModeControlUse[i];
 				pair.Render = CAPIControlType.Button;
 				// Entry 0 is moved to the last button slot and the others shift down by one. With
 				// 5 modes, entry 0 goes to slot 4 (row 2, column 1).

@@ -435,7 +435,7 @@ namespace HSPI_RendarenTuya
             var tuyaDeviceIndex = pluginData.DeviceMappings.GetTuyaDevice(deviceRef);
             // Only root devices are handled. Child data-point devices carry a non-root index and
             // are ignored.
-            if (tuyaDeviceIndex.deviceId != null && tuyaDeviceIndex.index == DeviceMappings.ROOT_DEVICE)
+            if (tuyaDeviceIndex.tuyaDeviceId != null && tuyaDeviceIndex.dataPointIndex == DeviceMappings.ROOT_DEVICE)
             {
                 var changedDevice = DeviceInfoCache.GetOrAddDevice(deviceRef);
                 if (changedDevice == null)
@@ -448,11 +448,11 @@ namespace HSPI_RendarenTuya
                 builder.Append(TuyaSmart.Util.Base64.EncodeTo64(changedDevice.Name.Trim())).Append(',');
                 builder.Append(TuyaSmart.Util.Base64.EncodeTo64(changedDevice.Location1.Trim())).Append(',');
                 builder.Append(TuyaSmart.Util.Base64.EncodeTo64(changedDevice.Location2.Trim()));
-                HS.SaveINISetting("DeviceLocation", tuyaDeviceIndex.deviceId, builder.ToString(), IniFileName());
+                HS.SaveINISetting("DeviceLocation", tuyaDeviceIndex.tuyaDeviceId, builder.ToString(), IniFileName());
 
                 // If the name or location changed for the device, then push into the child devices
                 if ((deviceChanges & (DeviceChange.Name | DeviceChange.Location1 | DeviceChange.Location2)) != DeviceChange.None)
-                    RenameChildDevices(changedDevice, tuyaDeviceIndex.deviceId, deviceChanges);
+                    RenameChildDevices(changedDevice, tuyaDeviceIndex.tuyaDeviceId, deviceChanges);
             }
         }
 

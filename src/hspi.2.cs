@@ -175,7 +175,7 @@ namespace HSPI_RendarenTuya
                             }
                             // The whole batch is appended, not just this data point, so a batch
                             // with several unmapped points is added once per unmapped point.
-                            cachedchanges.AddRange(DataPointsChanged);
+                            ((List<Tuple<int, object, object>>)cachedchanges).AddRange(DataPointsChanged);
                             // Oldest changes are dropped first, so each device keeps only its last
                             // MAX_CACHED_DATAPOINTS entries.
                             while (cachedchanges.Count > MAX_CACHED_DATAPOINTS)
@@ -629,19 +629,19 @@ namespace HSPI_RendarenTuya
             {
                 var devInfo = pluginData.DeviceMappings.GetTuyaDevice(deviceRef);
 
-                var tdevice = GetTuyaDeviceById(devInfo.TuyaDeviceId);
+                var tdevice = GetTuyaDeviceById(devInfo.tuyaDeviceId);
 
                 if (tdevice == null)
                 {
                     return (null, null);
                 }
 
-                if (!tdevice.TuyaDeviceDataPoints.Contains(devInfo.DataPointCode))
+                if (!tdevice.TuyaDeviceDataPoints.Contains(devInfo.dataPointIndex))
                 {
                     return (tdevice, null);
                 }
 
-                    var dataPoint = tdevice.TuyaDeviceDataPoints[devInfo.DataPointCode];
+                    var dataPoint = tdevice.TuyaDeviceDataPoints[devInfo.dataPointIndex];
 
                     return (tdevice, dataPoint);
 
