@@ -356,10 +356,11 @@ namespace HSPI_RendarenTuya
 
         internal bool SaveAccounts()
         {
-            IEnumerable<Account> accounts = pluginData.AccountState.GetAccounts();
-
             try
             {
+                // Read inside the try: while accounts were never started (AccountState is null)
+                // the error is logged and the stored accounts are left as they are.
+                IEnumerable<Account> accounts = pluginData.AccountState.GetAccounts();
                 // The section is cleared before rewriting, so accounts no longer in memory
                 // disappear from the file.
                 HS.ClearINISection("Accounts", IniFileName());

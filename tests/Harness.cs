@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Hspi;
+using HSPI_RendarenTuya;
+using TuyaSmart.Device;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HSPI_RendarenTuya.Tests
+{
+    /// <summary>
+    /// The plug-in under the stand-in HomeSeer host in its own folder, with its own Tuya cloud file.
+    /// The test host's domain name does not start with "HSPI_", so the plug-in's data is built here
+    /// as its constructor would build it there.
+    /// </summary>
+    internal sealed class Harness : IDisposable
+    {
+        internal readonly string Folder;
+        internal HomeSeerHost Host;
+        internal HSPI Plugin;
+
+        internal Harness(string cloudJson = null)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "rendaren-tuya-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("TUYA_CLOUD", Path.Combine(Folder, "tuya-cloud.json"));
+            if (cloudJson != null)
+                File.WriteAllText(Path.Combine(Folder, "tuya-cloud.json"), cloudJson);
+            Start();
+        }
+
+        internal PluginData Data
+        {
+            get { return Plugin.pluginData; }
+        }
+
+        void Start()
+        {
+            Host = new HomeSeerHost(Folder);
+            Plugin = new HSPI();
+            Plugin.pluginData = new PluginData();
+            Plugin.InitializeActions();
+            Assert.Equal(string.Empty, Host.Load(Plugin));
+        }
+
+        internal void Restart()
+        {
+            Host.Shutdown();
+            Start();
+        }
+
+        internal string Run(string command)
+        {
+            return Host.Execute(command);
+        }
+
+        /// <summary>
+        /// Waits until the account's worker has logged in and registered its devices.
+        /// </summary>
+        internal TuyaDevices Devices(string accountId)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(10))
+            {
+                TuyaDevices tuyaDevices = Data.AccountMappings.GetTuyaDevices(accountId);
+                if (tuyaDevices != null && Logged("Initial ManageDevices synchronization delay"))
+                    return tuyaDevices;
+                Thread.Sleep(20);
+            }
+            throw new TimeoutException("account " + accountId + " did not start");
+        }
+
+        internal bool Logged(string text)
+        {
+            lock (Host.Application.Log)
+            {
+                return Host.Application.Log.Exists(line => line.Contains(text));
+            }
+        }
+
+        internal TuyaDevices Sync(string accountId)
+        {
+            TuyaDevices tuyaDevices = Devices(accountId);
+            tuyaDevices.SyncDevices().Wait();
+            return tuyaDevices;
+        }
+
+        public void Dispose()
+        {
+            Host.Shutdown();
+            try
+            {
+                Directory.Delete(Folder, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}
