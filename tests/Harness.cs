@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Web;
 using Hspi;
 using HSPI_RendarenTuya;
 using TuyaSmart.Device;
@@ -18,6 +19,18 @@ namespace HSPI_RendarenTuya.Tests
     /// </summary>
     internal sealed class Harness : IDisposable
     {
+        internal const string ACCOUNT = "1-someone@example.com";
+        internal const string CONFIG = "RendarenTuyaConfig";
+
+        /// <summary>
+        /// Two accounts: the first with a plug, a bulb, a socket with schedules and an offline
+        /// plug; the second with one plug.
+        /// </summary>
+        internal static string CloudJson
+        {
+            get { return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "tuya-cloud.json")); }
+        }
+
         internal readonly string Folder;
         internal HomeSeerHost Host;
         internal HSPI Plugin;
@@ -79,6 +92,30 @@ namespace HSPI_RendarenTuya.Tests
             {
                 return Host.Application.Log.Exists(line => line.Contains(text));
             }
+        }
+
+        /// <summary>
+        /// Starts the accounts, as the host would outside the expiry months, then adds the first
+        /// account through the Config page and synchronises its devices.
+        /// </summary>
+        internal TuyaDevices StartWithDevices()
+        {
+            Plugin.StartAccounts();
+            AddAccount(1, "someone@example.com", "secret");
+            return Sync(ACCOUNT);
+        }
+
+        internal string AddAccount(int countryCode, string user, string password)
+        {
+            return Run($"post {CONFIG} AddAccount=1&CountryCode={countryCode}&User={HttpUtility.UrlEncode(user)}&Password={HttpUtility.UrlEncode(password)}");
+        }
+
+        /// <summary>
+        /// The HomeSeer device for a Tuya address such as "plug01" (root) or "plug01:1".
+        /// </summary>
+        internal int Ref(string tuyaAddress)
+        {
+            return Host.Application.DeviceExistsAddressFull("Tuya_" + tuyaAddress, false);
         }
 
         internal TuyaDevices Sync(string accountId)
