@@ -439,6 +439,18 @@ namespace HSPI_RendarenTuya
                     }
                 }
 
+                // The action (without its data, which changes with each post) is recorded under
+                // each of its tags, and dropped from the tags it lost.
+                var action = new IPlugInAPI.strTrigActInfo { evRef = trigInfoIN.evRef, UID = trigInfoIN.UID, TANumber = trigInfoIN.TANumber, SubTANumber = trigInfoIN.SubTANumber };
+                foreach (var tag in config.Tags)
+                {
+                    actionsByTag.GetValueOrDefault(tag)?.Remove(action);
+                }
+                foreach (var tag in tags)
+                {
+                    (actionsByTag.TryGetValue(tag, out var tagActions) ? tagActions : actionsByTag[tag] = new HashSet<IPlugInAPI.strTrigActInfo>()).Add(action);
+                }
+
                 config.Devices = devices;
                 config.Tags = tags;
             }
