@@ -372,14 +372,12 @@ namespace HSPI_RendarenTuya
 
                 case 2:
                 case 3:
-                    stb.Append("TBD");
-                    break;
-
                 case 4:
                     var switchTimeConfig = actionConfig as SocketTimeActionConfigurationData;
                     var schedule = TuyaUi.SCHEDULE_TYPE_REVERSED.Get(switchTimeConfig.Code);
 
-                    stb.AppendFormat("Clear {0} schedule on the {1}", schedule, TargetDeviceDescription(actionConfig));
+                    stb.AppendFormat("{0} {1} schedule on the {2}", actInfo.TANumber == 2 ? "Add to" : actInfo.TANumber == 3 ? "Remove from" : "Clear",
+                        schedule, TargetDeviceDescription(actionConfig));
                     break;
             }
 
