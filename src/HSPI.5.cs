@@ -372,14 +372,12 @@ namespace HSPI_RendarenTuya
 
                 case 2:
                 case 3:
-                    stb.Append("TBD");
-                    break;
-
                 case 4:
                     var switchTimeConfig = actionConfig as SocketTimeActionConfigurationData;
                     var schedule = TuyaUi.SCHEDULE_TYPE_REVERSED.Get(switchTimeConfig.Code);
 
-                    stb.AppendFormat("Clear {0} schedule on the {1}", schedule, TargetDeviceDescription(actionConfig));
+                    stb.AppendFormat("{0} {1} schedule on the {2}", actInfo.TANumber == 2 ? "Add to" : actInfo.TANumber == 3 ? "Remove from" : "Clear",
+                        schedule, TargetDeviceDescription(actionConfig));
                     break;
             }
 
@@ -437,6 +435,18 @@ namespace HSPI_RendarenTuya
                             tags.Add(val);
                         }
                     }
+                }
+
+                // The action (without its data, which changes with each post) is recorded under
+                // each of its tags, and dropped from the tags it lost.
+                var action = new IPlugInAPI.strTrigActInfo { evRef = trigInfoIN.evRef, UID = trigInfoIN.UID, TANumber = trigInfoIN.TANumber, SubTANumber = trigInfoIN.SubTANumber };
+                foreach (var tag in config.Tags)
+                {
+                    actionsByTag.GetValueOrDefault(tag)?.Remove(action);
+                }
+                foreach (var tag in tags)
+                {
+                    (actionsByTag.TryGetValue(tag, out var tagActions) ? tagActions : actionsByTag[tag] = new HashSet<IPlugInAPI.strTrigActInfo>()).Add(action);
                 }
 
                 config.Devices = devices;
@@ -741,9 +751,11 @@ namespace HSPI_RendarenTuya
                         return null;
                     }
 
-                    // The control for value 0 is used as a carrier, and its string is then
-                    // replaced with the action's payload.
-                    var capi = hsDeviceInfo.GetControls(HsApplication, TimeSpan.MaxValue).ControlForValue(0);
+                    // The control for value 0 (a schedule's hidden control), else for 1 (a text
+                    // point's text box), is used as a carrier, and its string is then replaced
+                    // with the action's payload.
+                    var controls = hsDeviceInfo.GetControls(HsApplication, TimeSpan.MaxValue);
+                    var capi = controls.ControlForValue(0) ?? controls.ControlForValue(1);
                     if (capi == null)
                     {
                         return null;
