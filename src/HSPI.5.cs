@@ -751,11 +751,9 @@ namespace HSPI_RendarenTuya
                         return null;
                     }
 
-                    // The control for value 0 (a schedule's hidden control), else for 1 (a text
-                    // point's text box), is used as a carrier, and its string is then replaced
-                    // with the action's payload.
-                    var controls = hsDeviceInfo.GetControls(HsApplication, TimeSpan.MaxValue);
-                    var capi = controls.ControlForValue(0) ?? controls.ControlForValue(1);
+                    // The control for value 0 is used as a carrier, and its string is then
+                    // replaced with the action's payload.
+                    var capi = hsDeviceInfo.GetControls(HsApplication, TimeSpan.MaxValue).ControlForValue(0);
                     if (capi == null)
                     {
                         return null;

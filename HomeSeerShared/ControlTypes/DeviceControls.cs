@@ -26,7 +26,8 @@ namespace HomeSeerShared.ControlTypes
 
         /// <summary>
         /// A copy of the control for the value: a single-value entry with that value, else a range
-        /// entry that holds it (its ControlValue set to the value). Null if there is none.
+        /// entry that holds it (its ControlValue set to the value), else a text box, which takes
+        /// any value with its text. Null if there is none.
         /// </summary>
         public CAPI.CAPIControl ControlForValue(double value)
         {
@@ -40,6 +41,15 @@ namespace HomeSeerShared.ControlTypes
             foreach (CAPI.CAPIControl control in controls)
             {
                 if (!control.SingleRangeEntry && control.RangeStart <= value && value <= control.RangeEnd)
+                {
+                    CAPI.CAPIControl copy = Copy(control);
+                    copy.ControlValue = value;
+                    return copy;
+                }
+            }
+            foreach (CAPI.CAPIControl control in controls)
+            {
+                if (control.ControlType == Enums.CAPIControlType.TextBox_String || control.ControlType == Enums.CAPIControlType.TextBox_Number)
                 {
                     CAPI.CAPIControl copy = Copy(control);
                     copy.ControlValue = value;
