@@ -259,6 +259,15 @@ namespace TuyaSmart.Device
         }
 
         /// <summary>
+        /// What a device reports when it comes online: every value it holds, as (index, value, null).
+        /// </summary>
+        internal List<Tuple<int, object, object>> ReportStatus()
+        {
+            return TuyaDeviceDataPoints.Where(dataPoint => dataPoint.CurrentValue != null)
+                .Select(dataPoint => new Tuple<int, object, object>(dataPoint.DataPointIndex, dataPoint.CurrentValue, null)).ToList();
+        }
+
+        /// <summary>
         /// A device read from the cache is offline until a synchronisation finds it.
         /// </summary>
         internal void SetOffline()

@@ -100,7 +100,8 @@ namespace TuyaSmart.Device
         /// <summary>
         /// Reads the cloud file (or uses rawSyncJson when given) and brings the account's devices
         /// in step: DevicesRemoved, then DevicesAdded, DeviceConnectionChangedEvent and
-        /// DeviceChangedEvent for the devices whose state changed, then DevicesSynchronized.
+        /// DeviceChangedEvent for the devices whose state changed (a device that is added online
+        /// or comes online reports all its values), then DevicesSynchronized.
         /// An unreadable file or an account missing from it raises DevicesSynchronizationFailed.
         /// </summary>
         public Task<(int deviceCount, int createdDevices, int unlinkedDevices, long synchronizationCount)> SyncDevices(string rawSyncJson = null)
@@ -233,6 +234,10 @@ namespace TuyaSmart.Device
                         }
                         added.Add(device.Id);
                         changed = true;
+                        if (device.IsConnected)
+                        {
+                            valueChanges.Add(Tuple.Create(device, device.ReportStatus()));
+                        }
                         continue;
                     }
 
@@ -241,6 +246,10 @@ namespace TuyaSmart.Device
                     if (connection)
                     {
                         connectionChanged.Add(device);
+                        if (device.IsConnected)
+                        {
+                            changes = device.ReportStatus();
+                        }
                     }
                     if (changes.Count > 0)
                     {
