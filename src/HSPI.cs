@@ -247,6 +247,15 @@ namespace HSPI_RendarenTuya
             // Load all accounts
             AccountState accountState = new AccountState(LoadAccounts());
 
+            // Set the thread synchronized list of accounts before their tasks start
+            lock (pluginData)
+            {
+                // The new state is published before any of its tasks runs, since ManageDevices reads
+                // it at once (loaded devices, login), under the same lock other readers take. The old
+                // state is not replaced until its workers were stopped.
+                pluginData.AccountState = accountState;
+            }
+
             HashSet<string> accountIdsStarted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Account account in accountState.GetAccounts())
             {
@@ -269,15 +278,6 @@ namespace HSPI_RendarenTuya
                         accountState.RunningTaskList.Add(task);
                     }
                 }
-            }
-
-            // Set the thread synchronized list of accounts after they are built and code execution is nearly done
-            lock (pluginData)
-            {
-                // The new state is published only after all of its tasks are registered, under the
-                // same lock other readers take. The old state is not replaced until its workers
-                // were stopped.
-                pluginData.AccountState = accountState;
             }
         }
 
