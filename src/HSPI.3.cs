@@ -369,7 +369,7 @@ namespace HSPI_RendarenTuya
             this.configPage.FactoryResetDeviceDeleted(tuyaDevice);
 
             // delete the HomeSeer device if required
-            if ((account == null ? this.pluginData.GlobalDeleteLocalOnlyDevices : account.ResolveNullableBoolSetting(ConfigPage.DELETE_LOCAL_ONLY_DEVICES, false)) && 
+            if ((account == null ? this.pluginData.GlobalDeleteLocalOnlyDevices : account.ResolveNullableBoolSetting(ConfigPage.DELETE_LOCAL_ONLY_DEVICES, this.pluginData.GlobalDeleteLocalOnlyDevices)) && 
                 (homeSeerDeviceRef > 0))
             {
                 try
