@@ -264,9 +264,10 @@ namespace HSPI_RendarenTuya
                     {
                         accountIdsStarted.Add(account.AccountId);
                         // Each account runs on its own long-running task. They all share one
-                        // token, so a single Cancel in StopMonitoring stops every account.
+                        // token, so a single Cancel in StopMonitoring stops every account. The
+                        // list keeps the account's work itself, so StopMonitoring waits for its end.
                         Task<Task> task = Task.Factory.StartNew(() => ManageDevices(account, accountState.CancellationTokenSource.Token), accountState.CancellationTokenSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                        accountState.RunningTaskList.Add(task);
+                        accountState.RunningTaskList.Add(task.Unwrap());
                     }
                 }
             }
@@ -616,10 +617,9 @@ namespace HSPI_RendarenTuya
                                 this.WriteInfoLog($"Initial ManageDevices synchronization delay");
                                 // Listeners are started before this wait, so the first cloud
                                 // synchronization runs only after 2 × 60 × 1000 = 120,000 ms (two
-                                // minutes) of local listening. This delay takes no cancellation
-                                // token, so a cancel during it is seen only at the loop check
-                                // below.
-                                await Task.Delay(2 * 60 * 1000).ConfigureAwait(false);
+                                // minutes) of local listening. A cancel ends the wait at once,
+                                // so StartAccounts can start the account again.
+                                await Task.Delay(2 * 60 * 1000, cancellationToken).ConfigureAwait(false);
 
                                 // Do an initial synchronization right away
                                 this.WriteInfoLog($"Initial Synchronization start");
@@ -639,7 +639,7 @@ namespace HSPI_RendarenTuya
                                         // flush only act once their own intervals have elapsed, so
                                         // the loop delay is the smallest possible gap between
                                         // either action.
-                                        await Task.Delay(pluginData.TuyaSynchronizationLoopDelaySeconds * 1000).ConfigureAwait(false);
+                                        await Task.Delay(pluginData.TuyaSynchronizationLoopDelaySeconds * 1000, cancellationToken).ConfigureAwait(false);
 
                                         // Minutes converted to seconds, so 15 minutes gives 900 s,
                                         // to compare with elapsed TotalSeconds below.
