@@ -273,10 +273,9 @@ namespace HSPI_RendarenTuya
                     {
                         accountIdsStarted.Add(account.AccountId);
                         // Each account runs on its own long-running task. They all share one
-                        // token, so a single Cancel in StopMonitoring stops every account.
+                        // token, so a single Cancel in StopMonitoring stops every account. The
+                        // list keeps the account's work itself, so StopMonitoring waits for its end.
                         Task<Task> task = Task.Factory.StartNew(() => ManageDevices(account, accountState.CancellationTokenSource.Token), accountState.CancellationTokenSource.Token, TaskCreationOptions.PreferFairness | TaskCreationOptions.LongRunning, TaskScheduler.Default);
-                        // The worker itself is kept, not the task that started it, so StopMonitoring
-                        // waits until the worker has ended.
                         accountState.RunningTaskList.Add(task.Unwrap());
                     }
                 }
