@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Scheduler.Classes;
 using Xunit;
 
@@ -31,28 +29,6 @@ namespace HSPI_RendarenTuya.Tests
             int dvRef = harness.Ref(tuyaAddress);
             DeviceClass device = hs.GetDeviceByRef(dvRef);
             return (device.get_Name(hs), device.get_Location(hs), device.get_Location2(hs), hs.DeviceValueEx(dvRef), hs.DeviceString(dvRef));
-        }
-
-        /// <summary>
-        /// Synchronises the account once its current worker has logged in (its events are attached
-        /// by then): every worker started for it logged a login.
-        /// </summary>
-        static void Sync(Harness harness, string accountId)
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while ((harness.Data.AccountMappings.GetTuyaDevices(accountId) == null
-                || Count(harness, $"ManageDevices starting for account {accountId}") != Count(harness, $"UserLogin {accountId} success"))
-                && watch.Elapsed < TimeSpan.FromSeconds(10))
-                Thread.Sleep(20);
-            harness.Sync(accountId);
-        }
-
-        static int Count(Harness harness, string text)
-        {
-            lock (harness.Host.Application.Log)
-            {
-                return harness.Host.Application.Log.FindAll(line => line.EndsWith(text, StringComparison.Ordinal)).Count;
-            }
         }
 
         /// <summary>
@@ -118,7 +94,7 @@ namespace HSPI_RendarenTuya.Tests
                     Assert.DoesNotContain("example.com", TuyaSmart.Util.Base64.DecodeFrom64(stored));
                     Assert.NotEqual(string.Empty, Ini(harness, accountId, ConfigPage.ENC_VERIFIED));
                     Assert.NotEqual("True", Ini(harness, accountId, ConfigPage.ENC_VERIFIED));
-                    Sync(harness, accountId);
+                    harness.Sync(accountId);
                 }
                 Assert.True(harness.Ref("plug01") > 0 && harness.Ref("plug03") > 0);
                 // Adding the second account started the first one again, not only the new one.
@@ -128,7 +104,7 @@ namespace HSPI_RendarenTuya.Tests
                 Assert.Null(harness.Data.AccountState);
                 harness.Plugin.StartAccounts();
                 Assert.Equal(new[] { FIRST, OTHER }, harness.Data.AccountState.GetVerifiedAccountIds());
-                Sync(harness, OTHER);
+                harness.Sync(OTHER);
                 Assert.Contains("Verified: True", harness.Run($"page {CONFIG} account={OTHER}"));
             }
         }
@@ -179,8 +155,8 @@ namespace HSPI_RendarenTuya.Tests
                     "&MqttOnly=1&AutoRenameChildren=0&UseEnergyApi=-1&DeleteLocalOnlyDevices=-1");
                 Assert.Equal("Garage", Ini(harness, FIRST, ConfigPage.LOCATION1));
                 Assert.Equal("1", Ini(harness, FIRST, ConfigPage.MQTT_ONLY));
-                Sync(harness, FIRST);
-                Sync(harness, OTHER);
+                harness.Sync(FIRST);
+                harness.Sync(OTHER);
 
                 // The first account's locations, MQTT only and no renaming of children; the other
                 // uses the defaults.
@@ -222,8 +198,8 @@ namespace HSPI_RendarenTuya.Tests
             {
                 StartBoth(harness);
                 harness.Run($"post {CONFIG} SaveDefaults=1&GlobalDeleteLocalOnlyDevices=True");
-                Sync(harness, FIRST);
-                Sync(harness, OTHER);
+                harness.Sync(FIRST);
+                harness.Sync(OTHER);
                 harness.Run($"post {CONFIG} Account={FIRST}&MarkFactoryReset=1&FactoryResetDevice=plug01");
                 harness.Run($"post {CONFIG} Account={FIRST}&MarkFactoryReset=1&FactoryResetDevice=socket01");
                 harness.Run($"post {CONFIG} Account={OTHER}&MarkFactoryReset=1&FactoryResetDevice=plug03");

@@ -21,11 +21,6 @@ namespace HSPI_RendarenTuya.Tests
             return harness.Data.AccountMappings.GetTuyaDeviceById(deviceId).TuyaDeviceDataPoints[index].CurrentValue;
         }
 
-        static double Value(Harness harness, string address)
-        {
-            return harness.Host.Application.DeviceValueEx(harness.Ref(address));
-        }
-
         static string Text(Harness harness, string address)
         {
             return harness.Host.Application.DeviceString(harness.Ref(address));
@@ -56,11 +51,11 @@ namespace HSPI_RendarenTuya.Tests
 
                 Assert.StartsWith("Sent Button 'On'", harness.Run($"control {child} 255"));
                 Assert.Equal(true, Held(harness, "plug01", 1));
-                Assert.Equal(255, Value(harness, "plug01:1"));
+                Assert.Equal(255, harness.Value("plug01:1"));
 
                 Assert.StartsWith("Sent Button 'Off'", harness.Run($"control {child} 0"));
                 Assert.Equal(false, Held(harness, "plug01", 1));
-                Assert.Equal(0, Value(harness, "plug01:1"));
+                Assert.Equal(0, harness.Value("plug01:1"));
             }
         }
 
@@ -74,7 +69,7 @@ namespace HSPI_RendarenTuya.Tests
                 harness.StartWithDevices();
                 Assert.StartsWith("Sent " + control, harness.Run($"{command} {harness.Ref("bulb01:3")} {value}"));
                 Assert.Equal(value, Convert.ToInt64(Held(harness, "bulb01", 3)));
-                Assert.Equal(value, Value(harness, "bulb01:3"));
+                Assert.Equal(value, harness.Value("bulb01:3"));
             }
         }
 
@@ -90,11 +85,11 @@ namespace HSPI_RendarenTuya.Tests
                 // Range 10..1000: a step of 9.9, and the result is cut to a whole number.
                 Assert.StartsWith("Sent Button 'Up'", harness.Run($"control {child} {UP}"));
                 Assert.Equal(509L, Convert.ToInt64(Held(harness, "bulb01", 3)));
-                Assert.Equal(509, Value(harness, "bulb01:3"));
+                Assert.Equal(509, harness.Value("bulb01:3"));
 
                 Assert.StartsWith("Sent Button 'Down'", harness.Run($"control {child} {DOWN}"));
                 Assert.Equal(499L, Convert.ToInt64(Held(harness, "bulb01", 3)));
-                Assert.Equal(499, Value(harness, "bulb01:3"));
+                Assert.Equal(499, harness.Value("bulb01:3"));
             }
         }
 
@@ -117,7 +112,7 @@ namespace HSPI_RendarenTuya.Tests
                 harness.StartWithDevices();
                 Send(harness, Control(harness, "bulb01:5", Enums.CAPIControlType.Color_Picker, 0x12AB34));
                 Assert.StartsWith("12ab34", ((string)Held(harness, "bulb01", 5)).ToLowerInvariant());
-                Assert.Equal(0x12AB34, Value(harness, "bulb01:5"));
+                Assert.Equal(0x12AB34, harness.Value("bulb01:5"));
                 Assert.Equal("12ab34", Text(harness, "bulb01:5").ToLowerInvariant());
             }
         }
@@ -146,12 +141,12 @@ namespace HSPI_RendarenTuya.Tests
 
                 Assert.StartsWith("Sent Button 'Up'", harness.Run($"control {child} {UP}"));
                 Assert.StartsWith("818181", (string)Held(harness, "bulb01", 5));
-                Assert.Equal(0x818181, Value(harness, "bulb01:5"));
+                Assert.Equal(0x818181, harness.Value("bulb01:5"));
 
                 harness.Run($"control {child} {DOWN}");
                 harness.Run($"control {child} {DOWN}");
                 Assert.StartsWith("7f7f7f", (string)Held(harness, "bulb01", 5));
-                Assert.Equal(0x7F7F7F, Value(harness, "bulb01:5"));
+                Assert.Equal(0x7F7F7F, harness.Value("bulb01:5"));
             }
         }
 
@@ -166,7 +161,7 @@ namespace HSPI_RendarenTuya.Tests
                 Send(harness, Control(harness, "bulb01:5", Enums.CAPIControlType.Color_Picker, from));
                 harness.Run($"control {harness.Ref("bulb01:5")} {step}");
                 Assert.StartsWith(expected, (string)Held(harness, "bulb01", 5));
-                Assert.Equal(Convert.ToInt32(expected, 16), Value(harness, "bulb01:5"));
+                Assert.Equal(Convert.ToInt32(expected, 16), harness.Value("bulb01:5"));
             }
         }
 
@@ -178,7 +173,7 @@ namespace HSPI_RendarenTuya.Tests
                 harness.StartWithDevices();
                 Assert.StartsWith("Sent Button 'scene'", harness.Run($"control {harness.Ref("bulb01:2")} 2"));
                 Assert.Equal("scene", Held(harness, "bulb01", 2));
-                Assert.Equal(2, Value(harness, "bulb01:2"));
+                Assert.Equal(2, harness.Value("bulb01:2"));
             }
         }
 
@@ -242,8 +237,8 @@ namespace HSPI_RendarenTuya.Tests
                     Control(harness, "plug02:3", Enums.CAPIControlType.ValuesRangeSlider, 300));
 
                 Assert.Equal(false, Held(harness, "plug02", 1));
-                Assert.Equal(255, Value(harness, "plug02:1"));
-                Assert.Equal(300, Value(harness, "plug02:3"));
+                Assert.Equal(255, harness.Value("plug02:1"));
+                Assert.Equal(300, harness.Value("plug02:3"));
             }
         }
     }

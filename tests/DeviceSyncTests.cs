@@ -31,7 +31,6 @@ namespace HSPI_RendarenTuya.Tests
 
         static DeviceClass Device(Harness harness, string tuyaAddress) => harness.Host.Application.GetDeviceByRef(harness.Ref(tuyaAddress));
 
-        static double Value(Harness harness, string tuyaAddress) => Device(harness, tuyaAddress).get_devValue(null);
 
         static List<int> AllRefs(Harness harness)
         {
@@ -68,7 +67,7 @@ namespace HSPI_RendarenTuya.Tests
                     Assert.Equal(Enums.eRelationship.Parent_Root, root.get_Relationship(null));
                     Assert.Equal(new[] { "0: Offline", "-1: MQTT", "-2: TCP", "-3: Orphaned", "-5: Plugin Stopped", "-4: Removing" }, SavedStatusPairs(harness, id));
                 }
-                Assert.Equal(new[] { -2.0, -1, -2, 0 }, TuyaIds.Select(id => Value(harness, id)));
+                Assert.Equal(new[] { -2.0, -1, -2, 0 }, TuyaIds.Select(id => harness.Value(id)));
                 Assert.Equal(new[] { "plug01:1", "plug01:9", "plug01:19" }.Select(harness.Ref), Device(harness, "plug01").get_AssociatedDevices(null));
                 Assert.Equal(16, AllRefs(harness).Count);
                 Assert.Equal(new[] { "Off=0", "On=255" }, ControlLabels(harness, "plug01:1"));
@@ -98,9 +97,9 @@ namespace HSPI_RendarenTuya.Tests
                 harness.StartWithDevices();
 
                 // Reported when the devices came online, before their HomeSeer devices existed.
-                Assert.Equal(255, Value(harness, "plug01:1"));
-                Assert.Equal(500, Value(harness, "bulb01:3"));
-                Assert.Equal(0xff8000, Value(harness, "bulb01:5"));
+                Assert.Equal(255, harness.Value("plug01:1"));
+                Assert.Equal(500, harness.Value("bulb01:3"));
+                Assert.Equal(0xff8000, harness.Value("bulb01:5"));
                 Assert.Empty(harness.Data.CachedDataPointsChanged);
 
                 EditCloud(harness, devices =>
@@ -116,7 +115,7 @@ namespace HSPI_RendarenTuya.Tests
                 harness.Sync(Harness.ACCOUNT);
 
                 Assert.Equal(new[] { 0.0, 255, 1, 700, 0x00ff00, 1, 1 },
-                    new[] { "plug01:1", "socket01:1", "bulb01:2", "bulb01:3", "bulb01:5", "bulb01:6", "bulb01:7" }.Select(a => Value(harness, a)));
+                    new[] { "plug01:1", "socket01:1", "bulb01:2", "bulb01:3", "bulb01:5", "bulb01:6", "bulb01:7" }.Select(a => harness.Value(a)));
                 Assert.Equal("00ff00", Device(harness, "bulb01:5").get_devString(null));
                 Assert.Equal("ab,cd", Device(harness, "bulb01:7").get_devString(null));
             }
@@ -137,7 +136,7 @@ namespace HSPI_RendarenTuya.Tests
                 List<EnergyAPIModule.EnergyData> sent = harness.Host.Application.EnergyData[harness.Ref("plug01:19")];
                 Assert.Equal(new[] { 12.34, 20.0 }, sent.Select(data => data.Amount).Distinct());
                 Assert.Single(harness.Host.Application.EnergyData);
-                Assert.All(TuyaIds, id => Assert.Equal((-5.0, ""), (Value(harness, id), Device(harness, id).get_devString(null))));
+                Assert.All(TuyaIds, id => Assert.Equal((-5.0, ""), (harness.Value(id), Device(harness, id).get_devString(null))));
             }
         }
 
@@ -161,13 +160,13 @@ namespace HSPI_RendarenTuya.Tests
                 TuyaDevice plug = tuyaDevices.GetDeviceById("plug01");
                 Assert.False(plug.IsConnected);
                 Assert.Equal(true, plug.TuyaDeviceDataPoints[1].CurrentValue);
-                Assert.Equal(255, Value(harness, "plug01:1"));
+                Assert.Equal(255, harness.Value("plug01:1"));
 
                 // The cloud cannot be read: the plug-in synchronises from the saved sync data.
                 File.WriteAllText(Path.Combine(harness.Folder, "tuya-cloud.json"), "unreadable");
                 tuyaDevices.SyncDevices().Wait();
                 Assert.True(plug.IsConnected);
-                Assert.Equal(-2, Value(harness, "plug01"));
+                Assert.Equal(-2, harness.Value("plug01"));
             }
         }
 
@@ -181,7 +180,7 @@ namespace HSPI_RendarenTuya.Tests
                 harness.StartWithDevices();
                 int bulb = harness.Ref("bulb01");
                 harness.Run($"post {Harness.CONFIG} Account={Harness.ACCOUNT}&MarkFactoryReset=1&FactoryResetDevice=plug01");
-                Assert.Equal(-4, Value(harness, "plug01"));
+                Assert.Equal(-4, harness.Value("plug01"));
                 harness.Run($"post {Harness.CONFIG} {deleteLocalOnly}");
 
                 EditCloud(harness, devices =>

@@ -71,7 +71,8 @@ namespace HSPI_RendarenTuya.Tests
         }
 
         /// <summary>
-        /// Waits until the account's worker has logged in and registered its devices.
+        /// Waits until the account's current worker has logged in (its events are attached by
+        /// then): every worker started for the account logged a login.
         /// </summary>
         internal TuyaDevices Devices(string accountId)
         {
@@ -79,7 +80,7 @@ namespace HSPI_RendarenTuya.Tests
             while (watch.Elapsed < TimeSpan.FromSeconds(10))
             {
                 TuyaDevices tuyaDevices = Data.AccountMappings.GetTuyaDevices(accountId);
-                if (tuyaDevices != null && Logged("Initial ManageDevices synchronization delay"))
+                if (tuyaDevices != null && Count($"ManageDevices starting for account {accountId}") == Count($"UserLogin {accountId} success"))
                     return tuyaDevices;
                 Thread.Sleep(20);
             }
@@ -92,6 +93,22 @@ namespace HSPI_RendarenTuya.Tests
             {
                 return Host.Application.Log.Exists(line => line.Contains(text));
             }
+        }
+
+        int Count(string text)
+        {
+            lock (Host.Application.Log)
+            {
+                return Host.Application.Log.FindAll(line => line.EndsWith(text, StringComparison.Ordinal)).Count;
+            }
+        }
+
+        /// <summary>
+        /// The value of the HomeSeer device for a Tuya address.
+        /// </summary>
+        internal double Value(string tuyaAddress)
+        {
+            return Host.Application.DeviceValueEx(Ref(tuyaAddress));
         }
 
         /// <summary>
