@@ -78,6 +78,11 @@ namespace HSPI_RendarenTuya
                 tuyaDeviceIdWithDataPoint = tuyaDeviceIdWithDataPoint.Substring(TUYA_ADDRESS_PREFIX.Length);
             lock (DataLock)
             {
+                // A ref being re-pointed to a new address is first taken off its old device id,
+                // which is dropped once its last ref is gone, as in RemoveHomeSeerDevice.
+                if (DeviceMap.Reverse.TryGetValue(homeSeerDeviceRef, out string? oldAddress) && LocalTuyaDeviceIdentifiers.TryGetValue(oldAddress.Split(':')[0], out ISet<int>? oldRefs)
+                    && oldRefs.Remove(homeSeerDeviceRef) && oldRefs.Count == 0)
+                    LocalTuyaDeviceIdentifiers.Remove(oldAddress.Split(':')[0]);
                 if (DeviceMap.ContainsKey(tuyaDeviceIdWithDataPoint))
                 {
                     if (DeviceMap[tuyaDeviceIdWithDataPoint] != homeSeerDeviceRef)
@@ -92,9 +97,7 @@ namespace HSPI_RendarenTuya
                 }
                 else
                 {
-                    // A ref being re-pointed to a new address loses its old address here. The old
-                    // device id in LocalTuyaDeviceIdentifiers is not cleared, so the ref stays
-                    // listed under that id too.
+                    // A ref being re-pointed to a new address loses its old address here.
                     DeviceMap.Reverse.Remove(homeSeerDeviceRef); //Remove any existing tuyaDeviceIdWithDataPoint mapping
                     DeviceMap.Add(tuyaDeviceIdWithDataPoint, homeSeerDeviceRef);
                 }
@@ -243,9 +246,8 @@ namespace HSPI_RendarenTuya
         {
             lock (DataLock)
             {
-                // This returns the live key collection, not a copy, so enumerating it after the
-                // lock is released is not covered by DataLock.
-                return DeviceMap.Reverse.Keys;
+                // A copy, so enumerating it after the lock is released is safe.
+                return DeviceMap.Reverse.Keys.ToList();
             }
         }
 
@@ -337,7 +339,7 @@ namespace HSPI_RendarenTuya
         {
             IEnumerable<int> energyRefs;
             lock(DataLock)
-                energyRefs = EnergyMap.Keys;
+                energyRefs = EnergyMap.Keys.ToList();
             foreach (int homeSeerDeviceRef in energyRefs)
             {
                 UpdateEnergyDevice(HS, homeSeerDeviceRef, 0, isShutdown);

@@ -559,8 +559,8 @@ namespace HSPI_RendarenTuya
                     }
                     else if (tuyaDeviceDataPoint.Code == "TamperedAlarm")
                     {
-                        this.CreateOffControl(deviceRef, false, 1, 1, "Battery Powered", "/images/HomeSeer/status/ok.png");
-                        this.CreateOnControl(deviceRef, withPairs, 1, 2, "USB Powered", "/images/HomeSeer/status/alarm.png");
+                        this.CreateOffControl(deviceRef, false, 1, 1, "Not Tampered", "/images/HomeSeer/status/ok.png");
+                        this.CreateOnControl(deviceRef, withPairs, 1, 2, "Tampered", "/images/HomeSeer/status/alarm.png");
                     }
                     else
                     {
@@ -578,7 +578,7 @@ namespace HSPI_RendarenTuya
                             case "add_ele":
                                 // The number is the divisor for the raw value; for example, a raw
                                 // 2345 with 100 shows 23.45.
-                                withPairs = this.CreateValueStatus(deviceRef, tuyaDeviceValueDataPoint, "degrees", 100, "counters.png");
+                                withPairs = this.CreateValueStatus(deviceRef, tuyaDeviceValueDataPoint, "kWh", 100, "counters.png");
                                 break;
                             case "battery":
                                 withPairs = this.CreateBatteryStatus(deviceRef, tuyaDeviceValueDataPoint);

@@ -546,9 +546,9 @@ namespace HSPI_RendarenTuya
             stb.Append(Web_UI_Util.HTML_StartTable(0, -1, -1, "", "full_width_table_99_percent"));
             stb.Append(Web_UI_Util.HTML_StartRow());
             stb.Append(Web_UI_Util.HTML_StartCell("tablecellfirstlast", 4));
-            stb.Append(clsPageBuilder.DivStart("div_schema", ""));
+            stb.Append(clsPageBuilder.DivStart("div_schedule", ""));
 
-            var scrollingRegion = new jqScrollingRegion("scrolling_schema")
+            var scrollingRegion = new jqScrollingRegion("scrolling_schedule")
             {
                 content = ScheduleToHtml(tuyaDevice, tuyaDeviceScheduleDataPoint, out scheduleCount)
             };

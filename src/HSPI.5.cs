@@ -530,9 +530,10 @@ namespace HSPI_RendarenTuya
                         {
                             var strDays = s11.Split(new char[] { '|' });
 
-                            // Days are OR-ed into the existing mask, so a day that is unchecked in
-                            // the form is never cleared. A "0" token resets the mask to one time
-                            // and ignores any later tokens.
+                            // The posted days replace the old mask, so a day that is unchecked in
+                            // the form is cleared. A "0" token resets the mask to one time and
+                            // ignores any later tokens.
+                            sched.Days = 0;
                             foreach (var str in strDays)
                             {
                                 if (Byte.TryParse(str, out byte val) && Enum.IsDefined(typeof(ScheduleDays), val))
@@ -686,6 +687,7 @@ namespace HSPI_RendarenTuya
             catch (Exception e)
             {
                 Utilities.WriteExceptionLog(this, e, "HandleAction for action {0}", actInfo.evRef);
+                return false;
             }
 
             return true;

@@ -156,8 +156,8 @@ namespace HSPI_RendarenTuya
 
 				HS.DeviceVSP_AddPair(deviceRef, pair);
 				// The list control is re-registered as Both, so the drop-down also shows the
-				// current status and not just acts as a control.
-				if (useStringValues)
+				// current status and not just acts as a control. A status-only pair stays so.
+				if (useStringValues && statusControl != ePairStatusControl.Status)
 					HS.DeviceVSP_ChangePair(deviceRef, pair, ePairStatusControl.Both);
 
 				i++;
@@ -638,7 +638,7 @@ namespace HSPI_RendarenTuya
 
 		private bool CreateFaultStatus(int deviceRef, TuyaDeviceBitmapDataPoint tuyaDeviceBitmapDataPoint)
 		{
-			// A cap of 32 labels keeps the shift within int width.
+			// A cap of 32 labels keeps the shift within long width.
 			if (tuyaDeviceBitmapDataPoint.LabelValues.Count > 32)
 				return false;
 
@@ -654,7 +654,7 @@ namespace HSPI_RendarenTuya
 			pair.PairType = VSVGPairType.Range;
 			pair.RangeStart = 1;
 			// Any set bit is reported as a single "Error" state rather than as individual flags.
-			pair.RangeEnd = (1 << tuyaDeviceBitmapDataPoint.BitCount) - 1;
+			pair.RangeEnd = (1L << tuyaDeviceBitmapDataPoint.BitCount) - 1;
 			pair.Status = "Error";
 			HS.DeviceVSP_AddPair(deviceRef, pair);
 
@@ -667,7 +667,7 @@ namespace HSPI_RendarenTuya
 			vgp = new VGPair();
 			vgp.PairType = VSVGPairType.Range;
 			vgp.RangeStart = 1;
-			vgp.RangeEnd = (1 << tuyaDeviceBitmapDataPoint.BitCount) - 1;
+			vgp.RangeEnd = (1L << tuyaDeviceBitmapDataPoint.BitCount) - 1;
 			vgp.Graphic = "/images/HomeSeer/status/alarm.png";
 			HS.DeviceVGP_AddPair(deviceRef, vgp);
 

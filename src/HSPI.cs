@@ -289,9 +289,9 @@ namespace HSPI_RendarenTuya
         {
             SortedDictionary<string, Account> accounts = new SortedDictionary<string, Account>(StringComparer.OrdinalIgnoreCase);
 
-            try
+            foreach (string row in HS.GetINISectionEx("Accounts", IniFileName()))
             {
-                foreach (string row in HS.GetINISectionEx("Accounts", IniFileName()))
+                try
                 {
                     // Each row is "accountId=value". The value is Base64 text of data encrypted
                     // with a key derived from that account ID.
@@ -327,29 +327,27 @@ namespace HSPI_RendarenTuya
                                             // Encrypted settings are stored individually encrypted
                                             string decode64 = TuyaSmart.Util.Base64.DecodeFrom64(data[1]);
                                             string decrypted = HS.DecryptString(decode64, encryptPass, "");
-                                            // Add throws on a repeated key. The catch below then
-                                            // ends the whole load, returning only the accounts
-                                            // added before it.
-                                            settings.Add(data[0], decrypted);
+                                            // A repeated key keeps its last value.
+                                            settings[data[0]] = decrypted;
                                         }
                                         else
                                         {
-                                            settings.Add(data[0], data[1]);
+                                            settings[data[0]] = data[1];
                                         }
                                     }
                                 }
 
-                                // A duplicate account ID (case-insensitive) also throws here, with
-                                // the same effect.
+                                // A duplicate account ID (case-insensitive) throws here. Like a
+                                // row that cannot be decoded, it is logged and the next row is read.
                                 accounts.Add(accountid, new Account(tuyaCreds, settings));
                             }
                         }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
-                Utilities.WriteExceptionLog(this, ex, MethodInfo.GetCurrentMethod().Name);
+                catch (Exception ex)
+                {
+                    Utilities.WriteExceptionLog(this, ex, MethodInfo.GetCurrentMethod().Name);
+                }
             }
 
             return accounts;

@@ -78,9 +78,8 @@ namespace HSPI_RendarenTuya
         }
 
         /// <summary>
-        /// Waits only on a failed response, so callers can retry after a pause. The value goes to
-        /// Task.Delay as milliseconds, not seconds, so 5 waits 5 ms. A zero or negative value
-        /// returns false at once.
+        /// Waits only on a failed response, so callers can retry after a pause. The value is in
+        /// seconds, so 5 waits 5000 ms. A zero or negative value returns false at once.
         /// </summary>
         private static async Task<bool> CheckResponse(ResponseMessage response, int delaySeconds)
         {
@@ -88,7 +87,7 @@ namespace HSPI_RendarenTuya
             {
                 if (delaySeconds > 0)
                 {
-                    await Task.Delay(delaySeconds).ConfigureAwait(false);
+                    await Task.Delay(delaySeconds * 1000).ConfigureAwait(false);
                 }
                 return false;
             }
@@ -402,10 +401,10 @@ namespace HSPI_RendarenTuya
                 }
                 catch (Exception ex)
                 {
-                    /* Swallow this exception because the Tuya API is notifying us of device state changes for a disconnected device */
-                    if (ex.Message.Contains("disconnected"))
+                    /* Swallow this exception because the Tuya API is notifying us of device state changes for a disconnected device; the batch goes on */
+                    if (!ex.Message.Contains("disconnected"))
                     {
-                        return;
+                        Utilities.WriteExceptionLog(this, ex, "DeviceChangedEvent for device {0}", device.Id);
                     }
                 }
             }

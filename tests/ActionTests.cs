@@ -211,6 +211,18 @@ namespace HSPI_RendarenTuya.Tests
         }
 
         [Fact]
+        public void PostedDaysReplaceTheEntrysDays()
+        {
+            using (Harness harness = new Harness())
+            {
+                PostedAction action = new PostedAction(harness, 2, 1);
+                action.Post("Days_0__5_2=2|4");
+                action.Post("Days_0__5_2=4");
+                Assert.Equal(ScheduleDays.Tuesday, action.Entries[0].Days);
+            }
+        }
+
+        [Fact]
         public void ChangingTheScheduleTypeConvertsTheEntriesWithinItsLimit()
         {
             using (Harness harness = new Harness())

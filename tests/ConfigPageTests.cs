@@ -106,6 +106,12 @@ namespace HSPI_RendarenTuya.Tests
                 Assert.Equal(new[] { FIRST, OTHER }, harness.Data.AccountState.GetVerifiedAccountIds());
                 harness.Sync(OTHER);
                 Assert.Contains("Verified: True", harness.Run($"page {CONFIG} account={OTHER}"));
+
+                // An account row that cannot be read leaves the accounts after it.
+                harness.Restart();
+                harness.Host.Application.SaveINISetting("Accounts", FIRST, "unreadable", harness.Plugin.IniFileName());
+                harness.Plugin.StartAccounts();
+                Assert.Equal(new[] { OTHER }, harness.Data.AccountState.GetVerifiedAccountIds());
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using HomeSeerAPI;
 using Newtonsoft.Json.Linq;
@@ -58,6 +59,8 @@ namespace HSPI_RendarenTuya.Tests
         {
             using (Harness harness = new Harness(Harness.CloudJson))
             {
+                EditCloud(harness, devices => ((JArray)TuyaDevice(devices, "bulb01")["dataPoints"]).Add(
+                    JObject.Parse("{ 'index': 8, 'code': 'light_state', 'type': 'enum', 'mode': 'ro', 'enumValues': [ 'off', 'warming_up_now', 'on' ], 'value': 'on' }")));
                 harness.StartWithDevices();
 
                 foreach (string id in TuyaIds)
@@ -69,10 +72,11 @@ namespace HSPI_RendarenTuya.Tests
                 }
                 Assert.Equal(new[] { -2.0, -1, -2, 0 }, TuyaIds.Select(id => harness.Value(id)));
                 Assert.Equal(new[] { "plug01:1", "plug01:9", "plug01:19" }.Select(harness.Ref), Device(harness, "plug01").get_AssociatedDevices(null));
-                Assert.Equal(16, AllRefs(harness).Count);
+                Assert.Equal(17, AllRefs(harness).Count);
                 Assert.Equal(new[] { "Off=0", "On=255" }, ControlLabels(harness, "plug01:1"));
                 Assert.Contains("Up=" + (int.MinValue + 2), ControlLabels(harness, "bulb01:3"));
                 Assert.Empty(ControlLabels(harness, "plug01:19"));
+                Assert.Empty(ControlLabels(harness, "bulb01:8"));
                 Assert.Equal(new[] { harness.Ref("plug01:19") }, harness.Host.Application.EnergyDevices.Keys);
 
                 List<int> refs = AllRefs(harness);
@@ -254,6 +258,11 @@ namespace HSPI_RendarenTuya.Tests
                 Assert.Null(mappings.GetHomeSeerDevices("gone01"));
                 Assert.DoesNotContain(12, mappings.GetHomeSeerDevicesByDataPointCode("switch_1", false));
                 Assert.Equal(new[] { "plug01" }, mappings.GetRootDevices());
+
+                // The refs handed out stay readable while mappings change.
+                foreach (int deviceRef in mappings.GetAllDevices())
+                    mappings.AddHomeSeerDevice(deviceRef + 100, "copy01:" + deviceRef, false, "switch_1");
+                Assert.Equal(4, mappings.TotalHomeSeerDeviceCount);
             }
         }
 
@@ -287,6 +296,33 @@ namespace HSPI_RendarenTuya.Tests
                 mappings.UpdateEnergyDevice(hs, 5, 3, true);
                 mappings.WriteAllEnergyDevices(hs, true);
                 Assert.Equal(12, sent[5].Count);
+
+                // An energy device mapped while all are written waits for the next write.
+                mappings.AddHomeSeerDevice(8, "plug05:19", true, "cur_power");
+                mappings.UpdateEnergyDevice(hs, 8, 4, false);
+                IHSApplication mapping = DispatchProxy.Create<IHSApplication, MappingWhileSending>();
+                ((MappingWhileSending)mapping).Set(hs, mappings);
+                mappings.WriteAllEnergyDevices(mapping, true);
+                Assert.Equal(4, sent[8].Single().Amount);
+            }
+        }
+
+        /// <summary>
+        /// Hands each call on to HomeSeer; while readings are sent, another device is mapped, as a
+        /// synchronisation may do on its own thread.
+        /// </summary>
+        public class MappingWhileSending : DispatchProxy
+        {
+            IHSApplication hs;
+            DeviceMappings mappings;
+
+            internal void Set(IHSApplication hs, DeviceMappings mappings) => (this.hs, this.mappings) = (hs, mappings);
+
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name == nameof(IHSApplication.Energy_AddDataArray))
+                    mappings.AddHomeSeerDevice(9, "plug06:19", true, "cur_power");
+                return method.Invoke(hs, args);
             }
         }
     }
