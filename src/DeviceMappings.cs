@@ -80,9 +80,12 @@ namespace HSPI_RendarenTuya
             {
                 // A ref being re-pointed to a new address is first taken off its old device id,
                 // which is dropped once its last ref is gone, as in RemoveHomeSeerDevice.
-                if (DeviceMap.Reverse.TryGetValue(homeSeerDeviceRef, out string? oldAddress) && LocalTuyaDeviceIdentifiers.TryGetValue(oldAddress.Split(':')[0], out ISet<int>? oldRefs)
-                    && oldRefs.Remove(homeSeerDeviceRef) && oldRefs.Count == 0)
-                    LocalTuyaDeviceIdentifiers.Remove(oldAddress.Split(':')[0]);
+                if (DeviceMap.Reverse.TryGetValue(homeSeerDeviceRef, out string? oldAddress))
+                {
+                    string oldDeviceId = oldAddress.Split(':')[0];
+                    if (LocalTuyaDeviceIdentifiers.TryGetValue(oldDeviceId, out ISet<int>? oldRefs) && oldRefs.Remove(homeSeerDeviceRef) && oldRefs.Count == 0)
+                        LocalTuyaDeviceIdentifiers.Remove(oldDeviceId);
+                }
                 if (DeviceMap.ContainsKey(tuyaDeviceIdWithDataPoint))
                 {
                     if (DeviceMap[tuyaDeviceIdWithDataPoint] != homeSeerDeviceRef)
