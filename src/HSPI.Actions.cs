@@ -115,13 +115,13 @@ namespace HSPI_RendarenTuya
         {
             switch (actionNumber)
             {
-                case 1:
+                case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                     return FRIENDLY_NAME + ": Set a bulb flash sequence";
-                case 2:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry:
                     return FRIENDLY_NAME + ": Add to a device schedule";
-                case 3:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry:
                     return FRIENDLY_NAME + ": Remove from a device schedule";
-                case 4:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                     return FRIENDLY_NAME + ": Clear a device schedule";
                 default:
                     return "";
@@ -163,7 +163,7 @@ namespace HSPI_RendarenTuya
 
             switch (actionInfo.TANumber)
             {
-                case 1:
+                case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                     var rgbConfig = data as RgbFlashActionConfigurationData;
                     CachedDeviceMultSelItems(ref deviceSelect, deviceSelect.id, data.Devices, data.Tags, String.Empty, "flash_scene_");
 
@@ -192,9 +192,9 @@ namespace HSPI_RendarenTuya
 
                     break;
 
-                case 2:
-                case 3:
-                case 4:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                     var timeConfig = data as SocketTimeActionConfigurationData;
                     CachedDeviceMultSelItems(ref deviceSelect, deviceSelect.id, data.Devices, data.Tags, String.Empty, timeConfig.Code);
 
@@ -363,20 +363,22 @@ namespace HSPI_RendarenTuya
 
             switch (actInfo.TANumber)
             {
-                case 1:
+                case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                     var rgbConfig = actionConfig as RgbFlashActionConfigurationData;
                     var flash = TuyaUi.FLASH_SCENES_INDEX_REVERSED.Get(rgbConfig.Code);
 
                     stb.AppendFormat("Set {0} on the {1} to {2}", flash, TargetDeviceDescription(actionConfig), rgbConfig.ToString());
                     break;
 
-                case 2:
-                case 3:
-                case 4:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                     var switchTimeConfig = actionConfig as SocketTimeActionConfigurationData;
                     var schedule = TuyaUi.SCHEDULE_TYPE_REVERSED.Get(switchTimeConfig.Code);
 
-                    stb.AppendFormat("{0} {1} schedule on the {2}", actInfo.TANumber == 2 ? "Add to" : actInfo.TANumber == 3 ? "Remove from" : "Clear",
+                    stb.AppendFormat("{0} {1} schedule on the {2}",
+                        actInfo.TANumber == (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry ? "Add to" :
+                        actInfo.TANumber == (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry ? "Remove from" : "Clear",
                         schedule, TargetDeviceDescription(actionConfig));
                     break;
             }
@@ -455,7 +457,7 @@ namespace HSPI_RendarenTuya
 
             switch (trigInfoIN.TANumber)
             {
-                case 1:
+                case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                     var rgbConfig = config as RgbFlashActionConfigurationData;
                     if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashScene", out var s3) && !String.IsNullOrWhiteSpace(s3) && TuyaUi.FLASH_SCENES_INDEX_REVERSED.Get(s3) != null)
                     {
@@ -503,9 +505,9 @@ namespace HSPI_RendarenTuya
 
                     break;
 
-                case 2:
-                case 3:
-                case 4:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry:
+                case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                     var timeConfig = config as SocketTimeActionConfigurationData;
 
                     int m = timeConfig.GetMaximumSchedules;
@@ -699,18 +701,18 @@ namespace HSPI_RendarenTuya
             {
                 switch (actInfo.TANumber)
                 {
-                    case 1:
+                    case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                         return GetCapiControlForTuyaDataPointCode(deviceInfo, actionConfigurationData, actionConfigurationData.ToString());
 
-                    case 2:
-                    case 3:
+                    case (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry:
+                    case (int)TuyaUi.ACTION_NUMBER.Socket_Remove_Schedule_Entry:
                         var switchTimeConfig = actionConfigurationData as SocketTimeActionConfigurationData;
                         // "{+}" or "{-}" is put in front of the schedule string to choose between
                         // add and remove. A clear sends an empty string.
-                        var plus = actInfo.TANumber == 2? "{+}" : "{-}";
-                        return GetCapiControlForTuyaDataPointCode(deviceInfo, actionConfigurationData, $"{plus}{switchTimeConfig.ToDeviceString()}");
+                        var prefix = actInfo.TANumber == (int)TuyaUi.ACTION_NUMBER.Socket_Add_Schedule_Entry ? "{+}" : "{-}";
+                        return GetCapiControlForTuyaDataPointCode(deviceInfo, actionConfigurationData, $"{prefix}{switchTimeConfig.ToDeviceString()}");
 
-                    case 4:
+                    case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                         return GetCapiControlForTuyaDataPointCode(deviceInfo, actionConfigurationData, String.Empty);
                 }
             }

@@ -28,73 +28,73 @@ namespace HSPI_RendarenTuya
         {
             VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = 0;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.Offline;
             valueStatusPair.Status = "Offline";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             VSVGPairs.VGPair valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = 0;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.Offline;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/off.gif";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
             valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = -1;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.MQTT;
             valueStatusPair.Status = "MQTT";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = -1;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.MQTT;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/ok.png";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
             valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = -2;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.TCP;
             valueStatusPair.Status = "TCP";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = -2;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.TCP;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/ok.png";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
             valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = -3;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.Orphaned;
             valueStatusPair.Status = "Orphaned";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = -5;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.PluginStopped;
             valueStatusPair.Status = "Plugin Stopped";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = -3;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.Orphaned;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/nostatus.gif";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
             valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueStatusPair.Value = -4;
+            valueStatusPair.Value = (int)TuyaDeviceConnectionState.Removing;
             valueStatusPair.Status = "Removing";
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
             valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = -4;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.Removing;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/alarm.png";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
             valueGraphicStatusPair = new VSVGPairs.VGPair();
             valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-            valueGraphicStatusPair.Set_Value = -5;
+            valueGraphicStatusPair.Set_Value = (int)TuyaDeviceConnectionState.PluginStopped;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/nostatus.gif";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
         }
@@ -303,9 +303,9 @@ namespace HSPI_RendarenTuya
             {
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-                // int.MinValue + 3 marks the numeric text-box entry. It sits far below any real
+                // NumericTextEdit marks the numeric text-box entry. It sits far below any real
                 // reading, so it can't clash with the Min..Max status range.
-                valueStatusPair.Value = int.MinValue + 3;
+                valueStatusPair.Value = (int)HomeSeerControls.NumericTextEdit;
                 valueStatusPair.ControlUse = ePairControlUse.Not_Specified;
                 valueStatusPair.Render = Enums.CAPIControlType.TextBox_Number;
                 valueStatusPair.Render_Location.Row = 1;
@@ -370,10 +370,10 @@ namespace HSPI_RendarenTuya
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
                 valueStatusPair.ControlUse = ePairControlUse._Dim;
-                // int.MinValue + 1 and + 2 identify the Down and Up step buttons. They share the
-                // reserved low values with the + 3 text box, so these three must stay distinct and
-                // outside Min..Max.
-                valueStatusPair.Value = int.MinValue + 1;
+                // Down and Up identify the step buttons. They share the reserved low values with
+                // the NumericTextEdit text box, so these three must stay distinct and outside
+                // Min..Max.
+                valueStatusPair.Value = (int)HomeSeerControls.Down;
                 valueStatusPair.Status = "Down";
                 valueStatusPair.Render = Enums.CAPIControlType.Button;
                 valueStatusPair.Render_Location.Row = 2;
@@ -384,7 +384,7 @@ namespace HSPI_RendarenTuya
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
                 valueStatusPair.ControlUse = ePairControlUse._Dim;
-                valueStatusPair.Value = int.MinValue + 2;
+                valueStatusPair.Value = (int)HomeSeerControls.Up;
                 valueStatusPair.Status = "Up";
                 valueStatusPair.Render = Enums.CAPIControlType.Button;
                 valueStatusPair.Render_Location.Row = 2;
@@ -394,7 +394,7 @@ namespace HSPI_RendarenTuya
 
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-                valueStatusPair.Value = int.MinValue + 3;
+                valueStatusPair.Value = (int)HomeSeerControls.NumericTextEdit;
                 valueStatusPair.ControlUse = ePairControlUse.Not_Specified;
                 valueStatusPair.Render = Enums.CAPIControlType.TextBox_Number;
                 valueStatusPair.Render_Location.Row = 1;

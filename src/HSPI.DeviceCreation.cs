@@ -349,11 +349,10 @@ namespace HSPI_RendarenTuya
             }
             try
             {
-                // Deletion only goes ahead when the parent device's value equals this exact
-                // number; for any other value the mappings have already been removed above, but
-                // the HomeSeer devices and the factory-reset handling are left alone and false is
-                // returned.
-                if (this.HS.DeviceValue(homeSeerDeviceRef) != -4)
+                // Deletion only goes ahead when the parent device's value is Removing; for any
+                // other value the mappings have already been removed above, but the HomeSeer
+                // devices and the factory-reset handling are left alone and false is returned.
+                if (this.HS.DeviceValue(homeSeerDeviceRef) != (int)TuyaDeviceConnectionState.Removing)
                 {
                     return false;
                 }

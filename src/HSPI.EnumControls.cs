@@ -538,9 +538,9 @@ namespace HSPI_RendarenTuya
 				pair = new VSPair(ePairStatusControl.Control);
 				pair.PairType = VSVGPairType.SingleValue;
 				pair.ControlUse = ePairControlUse.Not_Specified;
-				// Down and Up use int.MinValue+1 and +2 so they cannot clash with colour values,
+				// Down and Up use the reserved low values so they cannot clash with colour values,
 				// which lie in 0..0xFFFFFF.
-				pair.Value = int.MinValue+1;
+				pair.Value = (int)HomeSeerControls.Down;
 				pair.Render = CAPIControlType.Button;
 				pair.Status = "Down";
 				pair.Render_Location.Row = 2;
@@ -550,7 +550,7 @@ namespace HSPI_RendarenTuya
 				pair = new VSPair(ePairStatusControl.Control);
 				pair.PairType = VSVGPairType.SingleValue;
 				pair.ControlUse = ePairControlUse.Not_Specified;
-				pair.Value = int.MinValue+2;
+				pair.Value = (int)HomeSeerControls.Up;
 				pair.Render = CAPIControlType.Button;
 				pair.Status = "Up";
 				pair.Render_Location.Row = 2;

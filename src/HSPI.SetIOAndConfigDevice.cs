@@ -113,11 +113,11 @@ namespace HSPI_RendarenTuya
                                         // becomes 0x7F7F7F. A channel already at zero borrows from
                                         // the next channel up, because the subtraction is done on
                                         // the packed int.
-                                        case -2147483647:
+                                        case (int)HomeSeerControls.Down:
                                             tempValueToSet = existingColourValue - 0x010101;
                                             break;
 
-                                        case -2147483646:
+                                        case (int)HomeSeerControls.Up:
                                             tempValueToSet = existingColourValue + 0x010101;
                                             break;
                                     }
@@ -185,15 +185,15 @@ namespace HSPI_RendarenTuya
                                         // The same step codes as for colour move the value by 1%
                                         // of its range. For example, a range of 10..1000 gives a
                                         // step of 9.9, which becomes 9 after the int cast below.
-                                        if ((-2147483647d).Equals(ctrl.ControlValue))
+                                        if (((double)HomeSeerControls.Down).Equals(ctrl.ControlValue))
                                         {
                                             presentValue -= (valueControlDevice.Max - valueControlDevice.Min) / 100;
                                         }
-                                        else if ((-2147483646d).Equals(ctrl.ControlValue))
+                                        else if (((double)HomeSeerControls.Up).Equals(ctrl.ControlValue))
                                         {
                                             presentValue += (valueControlDevice.Max - valueControlDevice.Min) / 100;
                                         }
-                                        else if ((-2147483645d).Equals(ctrl.ControlValue))
+                                        else if (((double)HomeSeerControls.NumericTextEdit).Equals(ctrl.ControlValue))
                                         {
                                             // This third code is ignored for these points.
                                             continue;

@@ -591,15 +591,15 @@ namespace HSPI_RendarenTuya
             {
                 if(isShutdown)
                 {
-                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(device); ;
+                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(device);
                     if (devId >= 1)
                     {
 
                         try
                         {
-                            if (HS.DeviceValue(devId) != -4)
+                            if (HS.DeviceValue(devId) != (int)TuyaDeviceConnectionState.Removing)
                             {
-                                SetDeviceValueAndFilter(devId, -5, true);
+                                SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.PluginStopped, true);
                             }
                             SetDeviceString(devId, String.Empty, false);
                         }
@@ -696,22 +696,22 @@ namespace HSPI_RendarenTuya
                 }
                 if (configPage != null && configPage.FactoryResetContainsDevice(tuyaDevice))
                 {
-                    SetDeviceValueAndFilter(devId, -4, true);
+                    SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.Removing, true);
                     SetDeviceString(devId, "(Scheduled for Deletion)", false);
                 }
                 else if (tuyaDevice.AccountId == null)
                 {
-                    SetDeviceValueAndFilter(devId, -3, true);
+                    SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.Orphaned, true);
                     SetDeviceString(devId, String.Empty, false);
                 }
                 else if (tuyaDevice.IsTcpOnline)
                 {
-                    SetDeviceValueAndFilter(devId, -2, true);
+                    SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.TCP, true);
                     SetDeviceString(devId, $"TCP {tuyaDevice.IpAddress}", false);
                 }
                 else if (tuyaDevice.IsMqttOnline)
                 {
-                    SetDeviceValueAndFilter(devId, -1, true);
+                    SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.MQTT, true);
                     var ipAddress = tuyaDevice.IpAddress;
                     if (!String.IsNullOrEmpty(ipAddress))
                     {
@@ -729,7 +729,7 @@ namespace HSPI_RendarenTuya
                     // cached info, so repeated disconnects do not trigger events again.
                     if (devInfo == null || Math.Abs(devInfo.GetValue(HS) - 0.0) > Double.Epsilon)
                     {
-                        SetDeviceValueAndFilter(devId, 0, true);
+                        SetDeviceValueAndFilter(devId, (int)TuyaDeviceConnectionState.Offline, true);
                         SetDeviceString(devId, String.Empty, false);
                     }
                 }
@@ -852,28 +852,27 @@ namespace HSPI_RendarenTuya
             HS.DeviceVSP_ClearAll(deviceRef, true);
             HS.DeviceVGP_ClearAll(deviceRef, true);
 
-            var deviceType = (TuyaDeviceDataPointTypeEnum)deviceInfo.DeviceTypeInfo.Device_Type;
-            if ((int)deviceType == Int32.MinValue)
+            if (deviceInfo.DeviceTypeInfo.Device_Type == Int32.MinValue)
             {
                 CreateRootConnectionStatusDevices(deviceRef);
             }
 
-            var powerTrackingDevice = CreateDevicePairs(deviceRef, devInfo.TuyaDevice.ProductId, devInfo.TuyaDataPoint);
+            var withPairs = CreateDevicePairs(deviceRef, devInfo.TuyaDevice.ProductId, devInfo.TuyaDataPoint);
 
-            DeviceClass device2 = (DeviceClass)(HS.GetDeviceByRef(deviceRef));
+            DeviceClass device = (DeviceClass)HS.GetDeviceByRef(deviceRef);
             // The misc flag is rewritten only when it differs from what CreateDevicePairs
             // reported, so unchanged devices are not written.
-            var dicilsPowerTracking = device2.MISC_Check(null, (Enums.dvMISC)HTML_CACHE_DEFAULT_ENTRY_COUNT);
+            var showsValues = device.MISC_Check(null, Enums.dvMISC.SHOW_VALUES);
 
-            if (powerTrackingDevice != dicilsPowerTracking)
+            if (withPairs != showsValues)
             {
-                if (powerTrackingDevice)
+                if (withPairs)
                 {
-                    device2.MISC_Set(HS, (Enums.dvMISC)HTML_CACHE_DEFAULT_ENTRY_COUNT);
+                    device.MISC_Set(HS, Enums.dvMISC.SHOW_VALUES);
                 }
                 else
                 {
-                    device2.MISC_Clear(HS, (Enums.dvMISC)HTML_CACHE_DEFAULT_ENTRY_COUNT);
+                    device.MISC_Clear(HS, Enums.dvMISC.SHOW_VALUES);
                 }
             }
         }
