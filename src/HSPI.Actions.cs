@@ -741,7 +741,7 @@ namespace HSPI_RendarenTuya
                         return null;
                     }
 
-                    var fullId = BuildTuyaDeviceAndDataPontId(tuyaDataPoint.Item1.Id, tuyaDevicePoint.DataPointIndex);
+                    var fullId = BuildTuyaDeviceAndDataPointId(tuyaDataPoint.Item1.Id, tuyaDevicePoint.DataPointIndex);
                     var tuyaDataPointAssociatedHSDeviceId = pluginData.DeviceMappings.GetHomeSeerDevice(fullId);
                     // A data point with no HomeSeer device mapped to it cannot be controlled, so
                     // nothing is returned.

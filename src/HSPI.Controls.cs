@@ -412,14 +412,14 @@ namespace HSPI_RendarenTuya
             // fractions of Max - Min. For example, with Min 0 and Max 1000 the row {06,
             // 17.99999999, 25} covers 60 to 179.9999999. Ends stop just short of the next start so
             // adjacent bands don't overlap.
-            double tupayDeviceValueDataPointRange = tuyaDeviceValueDataPoint.Max - tuyaDeviceValueDataPoint.Min;
+            double tuyaDeviceValueDataPointRange = tuyaDeviceValueDataPoint.Max - tuyaDeviceValueDataPoint.Min;
 
             for (int i = 0; i < valueBrightnessColors.GetLength(0); i++)
             {
                 VSVGPairs.VGPair valueGraphicStatusPair = new VSVGPairs.VGPair();
                 valueGraphicStatusPair.PairType = VSVGPairs.VSVGPairType.Range;
-                valueGraphicStatusPair.RangeStart = tuyaDeviceValueDataPoint.Min + valueBrightnessColors[i, 0] / 100 * tupayDeviceValueDataPointRange;
-                valueGraphicStatusPair.RangeEnd = tuyaDeviceValueDataPoint.Min + valueBrightnessColors[i, 1] / 100 * tupayDeviceValueDataPointRange;
+                valueGraphicStatusPair.RangeStart = tuyaDeviceValueDataPoint.Min + valueBrightnessColors[i, 0] / 100 * tuyaDeviceValueDataPointRange;
+                valueGraphicStatusPair.RangeEnd = tuyaDeviceValueDataPoint.Min + valueBrightnessColors[i, 1] / 100 * tuyaDeviceValueDataPointRange;
                 StringBuilder imageFileName = new StringBuilder().Append("/images/HomeSeer/status/luminance-");
                 imageFileName.Append(valueBrightnessColors[i, 0]);
                 // A zero start appends as "0", so a second '0' is added and the name becomes

@@ -21,10 +21,10 @@ namespace HSPI_RendarenTuya
         /// <summary>
         /// Finds or creates the parent HomeSeer device for a Tuya device and one child per data
         /// point, and records all of them in the mappings. Changes to replay are appended to
-        /// initalDevicesState. Returns false when the Tuya device is unknown, the parent cannot be
+        /// initialDevicesState. Returns false when the Tuya device is unknown, the parent cannot be
         /// obtained, or an exception is logged.
         /// </summary>
-        private bool ConnectOrCreateDevices(string tuyaDeviceId, ref List<Tuple<TuyaDevice, IList<Tuple<int, object, object>>>> initalDevicesState)
+        private bool ConnectOrCreateDevices(string tuyaDeviceId, ref List<Tuple<TuyaDevice, IList<Tuple<int, object, object>>>> initialDevicesState)
         {
             try
             {
@@ -34,7 +34,7 @@ namespace HSPI_RendarenTuya
                     Utilities.WriteWarningLog(this, "ConnectOrCreateDevices could not find Tuya device {0}", tuyaDeviceId);
                     return false;
                 }
-                string rootAddress = this.BuildTuyaDeviceAndDataPontId(tuyaDeviceId, DeviceMappings.ROOT_DEVICE);
+                string rootAddress = this.BuildTuyaDeviceAndDataPointId(tuyaDeviceId, DeviceMappings.ROOT_DEVICE);
                 List<int> homeSeerDevices = new List<int>();
                 int homeSeerDevice = this.pluginData.DeviceMappings.GetHomeSeerDevice(rootAddress);
                 // A stored mapping only counts if the cached device passes IsVirtualDevice for
@@ -76,19 +76,19 @@ namespace HSPI_RendarenTuya
                         // root entry is handled above as the parent.
                         if (tuyaDeviceDataPoint.DataPointIndex >= 0)
                         {
-                            string deviceAndDataPontId = this.BuildTuyaDeviceAndDataPontId(tuyaDeviceId, tuyaDeviceDataPoint.DataPointIndex);
-                            int childDevice = this.pluginData.DeviceMappings.GetHomeSeerDevice(deviceAndDataPontId);
-                            if (!IsVirtualDevice(this.DeviceInfoCache.GetOrAddDevice(childDevice), deviceAndDataPontId))
+                            string deviceAndDataPointId = this.BuildTuyaDeviceAndDataPointId(tuyaDeviceId, tuyaDeviceDataPoint.DataPointIndex);
+                            int childDevice = this.pluginData.DeviceMappings.GetHomeSeerDevice(deviceAndDataPointId);
+                            if (!IsVirtualDevice(this.DeviceInfoCache.GetOrAddDevice(childDevice), deviceAndDataPointId))
                             {
                                 childDevice = -1;
                             }
                             if (childDevice == -1)
                             {
-                                childDevice = this.FindHomeSeerDevice(DeviceMappings.TUYA_ADDRESS_PREFIX + deviceAndDataPontId);
+                                childDevice = this.FindHomeSeerDevice(DeviceMappings.TUYA_ADDRESS_PREFIX + deviceAndDataPointId);
                                 if (childDevice == -1)
                                 {
                                     childDevice = this.CreateChildDevice(homeSeerDevice, tuyaDeviceId, tuyaDevice.ProductId, tuyaDeviceDataPoint);
-                                    this.StoreHomeSeerDeviceMapping(DeviceMappings.TUYA_ADDRESS_PREFIX + deviceAndDataPontId, childDevice);
+                                    this.StoreHomeSeerDeviceMapping(DeviceMappings.TUYA_ADDRESS_PREFIX + deviceAndDataPointId, childDevice);
                                     this.HS.SaveEventsDevices();
                                 }
                             }
@@ -97,7 +97,7 @@ namespace HSPI_RendarenTuya
                             // processed.
                             if (childDevice > 0)
                             {
-                                this.pluginData.DeviceMappings.AddHomeSeerDevice(childDevice, deviceAndDataPontId, this.IsPowerTrackingDevice(tuyaDeviceDataPoint), tuyaDeviceDataPoint.Code);
+                                this.pluginData.DeviceMappings.AddHomeSeerDevice(childDevice, deviceAndDataPointId, this.IsPowerTrackingDevice(tuyaDeviceDataPoint), tuyaDeviceDataPoint.Code);
                                 homeSeerDevices.Add(childDevice);
                                 // Changes are only collected for a Tuya device that is not yet
                                 // connected. Once it is connected, its live updates are expected
@@ -131,7 +131,7 @@ namespace HSPI_RendarenTuya
                     {
                         // Only add an entry when there is something to replay; an empty change
                         // list is never queued.
-                        initalDevicesState.Add(new Tuple<TuyaDevice, IList<Tuple<int, object, object>>>(tuyaDevice, changes));
+                        initialDevicesState.Add(new Tuple<TuyaDevice, IList<Tuple<int, object, object>>>(tuyaDevice, changes));
                     }
                     // Changes cached while no HomeSeer device existed are queued after the offline
                     // changes and then removed, so each cached batch is replayed once. The lock
@@ -140,7 +140,7 @@ namespace HSPI_RendarenTuya
                     {
                         if (this.pluginData.CachedDataPointsChanged.ContainsKey(tuyaDevice.Id))
                         {
-                            initalDevicesState.Add(new Tuple<TuyaDevice, IList<Tuple<int, object, object>>>(tuyaDevice, this.pluginData.CachedDataPointsChanged[tuyaDevice.Id]));
+                            initialDevicesState.Add(new Tuple<TuyaDevice, IList<Tuple<int, object, object>>>(tuyaDevice, this.pluginData.CachedDataPointsChanged[tuyaDevice.Id]));
                             this.pluginData.CachedDataPointsChanged.Remove(tuyaDevice.Id);
                         }
                     }
@@ -411,7 +411,7 @@ namespace HSPI_RendarenTuya
                     device.set_InterfaceInstance(this.HS, this.InstanceFriendlyName());
                     // The address has the form prefix plus the root id, which is the same key
                     // FindHomeSeerDevice searches for later.
-                    device.set_Address(this.HS, DeviceMappings.TUYA_ADDRESS_PREFIX + this.BuildTuyaDeviceAndDataPontId(deviceId, DeviceMappings.ROOT_DEVICE));
+                    device.set_Address(this.HS, DeviceMappings.TUYA_ADDRESS_PREFIX + this.BuildTuyaDeviceAndDataPointId(deviceId, DeviceMappings.ROOT_DEVICE));
                     device.set_Last_Change(this.HS, DateTime.Now);
                     device.set_Location(this.HS, defaultLocation1);
                     device.set_Location2(this.HS, defaultLocation2);
@@ -425,7 +425,7 @@ namespace HSPI_RendarenTuya
                         device.MISC_Set(this.HS, Enums.dvMISC.AUTO_VOICE_COMMAND);
                         device.MISC_Clear(this.HS, Enums.dvMISC.SET_DOES_NOT_CHANGE_LAST_CHANGE);
                     }
-                    Utilities.WriteInfoLog(this, "CreateParentDevice {0} success", this.BuildTuyaDeviceAndDataPontId(deviceId, DeviceMappings.ROOT_DEVICE));
+                    Utilities.WriteInfoLog(this, "CreateParentDevice {0} success", this.BuildTuyaDeviceAndDataPointId(deviceId, DeviceMappings.ROOT_DEVICE));
                     return deviceRef;
                 }
             }
@@ -462,7 +462,7 @@ namespace HSPI_RendarenTuya
                     device.set_DeviceType_Set(this.HS, deviceType);
                     device.set_Interface(this.HS, this.NAME);
                     device.set_InterfaceInstance(this.HS, this.InstanceFriendlyName());
-                    device.set_Address(this.HS, DeviceMappings.TUYA_ADDRESS_PREFIX + this.BuildTuyaDeviceAndDataPontId(deviceId, tuyaDeviceDataPoint.DataPointIndex));
+                    device.set_Address(this.HS, DeviceMappings.TUYA_ADDRESS_PREFIX + this.BuildTuyaDeviceAndDataPointId(deviceId, tuyaDeviceDataPoint.DataPointIndex));
                     device.set_Last_Change(this.HS, DateTime.Now);
                     // The child copies the parent's locations, so both show in the same place.
                     device.set_Location(this.HS, parentDevice.get_Location(null));
@@ -482,7 +482,7 @@ namespace HSPI_RendarenTuya
                         // flag stored in the mappings.
                         this.HS.Energy_SetEnergyDevice(deviceRef, EnergyAPIModule.enumEnergyDevice.Generic_meter);
                     }
-                    Utilities.WriteInfoLog(this, "CreateChildDevice {0} success", this.BuildTuyaDeviceAndDataPontId(deviceId, tuyaDeviceDataPoint.DataPointIndex));
+                    Utilities.WriteInfoLog(this, "CreateChildDevice {0} success", this.BuildTuyaDeviceAndDataPointId(deviceId, tuyaDeviceDataPoint.DataPointIndex));
                     return deviceRef;
                 }
             }
@@ -529,12 +529,12 @@ namespace HSPI_RendarenTuya
                         this.CreateOffControl(deviceRef, withPairs, 1, 1, "Normal", "/images/HomeSeer/status/off.gif");
                         this.CreateOnControl(deviceRef, withPairs, 1, 2, "Invert Video", "/images/HomeSeer/status/on.gif");
                     }
-                    else if ((tuyaDeviceDataPoint.Code == "open") && iViewVacumDevices.Contains(productId))
+                    else if ((tuyaDeviceDataPoint.Code == "open") && iViewVacuumDevices.Contains(productId))
                     {
                         this.CreateOffControl(deviceRef, withPairs, 1, 1, "Pause", "/images/HomeSeer/status/off.gif");
                         this.CreateOnControl(deviceRef, withPairs, 1, 2, "On", "/images/HomeSeer/status/on.gif");
                     }
-                    else if ((tuyaDeviceDataPoint.Code == "fullgo") && iViewVacumDevices.Contains(productId))
+                    else if ((tuyaDeviceDataPoint.Code == "fullgo") && iViewVacuumDevices.Contains(productId))
                     {
                         this.CreateOffControl(deviceRef, withPairs, 1, 1, "Stop", "/images/HomeSeer/status/off.gif");
                         this.CreateOnControl(deviceRef, withPairs, 1, 2, "Full Cleaning", "/images/HomeSeer/status/on.gif");
@@ -640,9 +640,9 @@ namespace HSPI_RendarenTuya
                                 withPairs = this.CreateDecibelSensitivityControls(deviceRef, tuyaDeviceEnumDataPoint);
                                 break;
                             case "direction":
-                                if (iViewVacumDevices.Contains(productId))
+                                if (iViewVacuumDevices.Contains(productId))
                                 {
-                                    withPairs = this.CreateVacumDirectionalControls(deviceRef, tuyaDeviceEnumDataPoint);
+                                    withPairs = this.CreateVacuumDirectionalControls(deviceRef, tuyaDeviceEnumDataPoint);
                                 }
                                 else
                                 {
@@ -653,9 +653,9 @@ namespace HSPI_RendarenTuya
                                 withPairs = this.CreateLightmodeControls(deviceRef, tuyaDeviceEnumDataPoint);
                                 break;
                             case "mode":
-                                if (iViewVacumDevices.Contains(productId))
+                                if (iViewVacuumDevices.Contains(productId))
                                 {
-                                    withPairs = this.CreateVacumModeControls(deviceRef, tuyaDeviceEnumDataPoint);
+                                    withPairs = this.CreateVacuumModeControls(deviceRef, tuyaDeviceEnumDataPoint);
                                 }
                                 else
                                 {
@@ -685,9 +685,9 @@ namespace HSPI_RendarenTuya
                     TuyaDeviceBitmapDataPoint tuyaDeviceBitmapDataPoint = tuyaDeviceDataPoint as TuyaDeviceBitmapDataPoint;
                     if (tuyaDeviceBitmapDataPoint != null)
                     {
-                        if ((tuyaDeviceBitmapDataPoint.Code == "Error") && iViewVacumDevices.Contains(productId))
+                        if ((tuyaDeviceBitmapDataPoint.Code == "Error") && iViewVacuumDevices.Contains(productId))
                         {
-                            withPairs = this.CreateVacumErrorStatus(deviceRef, tuyaDeviceBitmapDataPoint);
+                            withPairs = this.CreateVacuumErrorStatus(deviceRef, tuyaDeviceBitmapDataPoint);
                         }
                         else if ((tuyaDeviceBitmapDataPoint.Code == "fault") && (tuyaDeviceBitmapDataPoint.BitCount == 1))
                         {

@@ -437,24 +437,24 @@ namespace HSPI_RendarenTuya
 			return false;
 		}
 
-		private bool CreateVacumDirectionalControls(int deviceRef, TuyaDeviceEnumDataPoint tuyaDeviceEnumDataPoint)
+		private bool CreateVacuumDirectionalControls(int deviceRef, TuyaDeviceEnumDataPoint tuyaDeviceEnumDataPoint)
 		{
 			IList<string> enumValues = tuyaDeviceEnumDataPoint.EnumValues;
 			// The direction table has one more entry than the enum list. Entry 0 is a status-only
 			// value with no button.
-			if (enumValues.Count != vacumDirectionStatus.Length - 1)
+			if (enumValues.Count != vacuumDirectionStatus.Length - 1)
 				return CreateEnumControls(deviceRef, tuyaDeviceEnumDataPoint);
 
-			for (int i = 0; i < vacumDirectionStatus.Length; i++)
+			for (int i = 0; i < vacuumDirectionStatus.Length; i++)
 			{
 				VSPair pair = new VSPair(i == 0 ? ePairStatusControl.Status : ePairStatusControl.Both);
 
 				pair.PairType = VSVGPairType.SingleValue;
 				pair.Value = i;
-				pair.Status = vacumDirectionStatus[i];
+				pair.Status = vacuumDirectionStatus[i];
 				if (i > 0)
 				{
-					pair.ControlUse = (ePairControlUse)vacumDirectionControlUse[i];
+					pair.ControlUse = (ePairControlUse)vacuumDirectionControlUse[i];
 					// Buttons skip entry 0, so entry i is placed at slot i-1, four per row.
 					pair.Render_Location.Row = 1 + (i - 1) / 4;
 					pair.Render_Location.Column = 1 + (i - 1) % 4;
@@ -466,31 +466,31 @@ namespace HSPI_RendarenTuya
 				VGPair vgp = new VGPair();
 				vgp.PairType = VSVGPairType.SingleValue;
 				vgp.Set_Value = i;
-				vgp.Graphic = vacumDirectionGraphics[i];
+				vgp.Graphic = vacuumDirectionGraphics[i];
 				HS.DeviceVGP_AddPair(deviceRef, vgp);
 			}
 
 			return true;
 		}
 
-		private bool CreateVacumModeControls(int deviceRef, TuyaDeviceEnumDataPoint tuyaDeviceEnumDataPoint)
+		private bool CreateVacuumModeControls(int deviceRef, TuyaDeviceEnumDataPoint tuyaDeviceEnumDataPoint)
 		{
 			IList<string> enumValues = tuyaDeviceEnumDataPoint.EnumValues;
-			if (enumValues.Count != vacumModeStatus.Length)
+			if (enumValues.Count != vacuumModeStatus.Length)
 				return CreateEnumControls(deviceRef, tuyaDeviceEnumDataPoint);
 
-			for (int i = 0; i < vacumModeStatus.Length; i++)
+			for (int i = 0; i < vacuumModeStatus.Length; i++)
 			{
 				VSPair pair = new VSPair(ePairStatusControl.Both);
 
 				pair.PairType = VSVGPairType.SingleValue;
 				pair.Value = i;
-				pair.Status = vacumModeStatus[i];
-				pair.ControlUse = (ePairControlUse)vacumModeControlUse[i];
+				pair.Status = vacuumModeStatus[i];
+				pair.ControlUse = (ePairControlUse)vacuumModeControlUse[i];
 				pair.Render = CAPIControlType.Button;
 				// Entry 0 is moved to the last button slot and the others shift down by one. With
 				// 5 modes, entry 0 goes to slot 4 (row 2, column 1).
-				int j = i == 0 ? vacumModeStatus.Length - 1 : i - 1;
+				int j = i == 0 ? vacuumModeStatus.Length - 1 : i - 1;
 				pair.Render_Location.Row = 1 + j / 4;
 				pair.Render_Location.Column = 1 + j % 4;
 				pair.Render_Location.ColumnSpan = 1;
@@ -498,7 +498,7 @@ namespace HSPI_RendarenTuya
 				VGPair vgp = new VGPair();
 				vgp.PairType = VSVGPairType.SingleValue;
 				vgp.Set_Value = i;
-				vgp.Graphic = vacumModeGraphics[i];
+				vgp.Graphic = vacuumModeGraphics[i];
 				HS.DeviceVGP_AddPair(deviceRef, vgp);
 			}
 
@@ -600,13 +600,13 @@ namespace HSPI_RendarenTuya
 			return useRgbColorValue;
 		}
 
-		private bool CreateVacumErrorStatus(int deviceRef, TuyaDeviceBitmapDataPoint tuyaDeviceBitmapDataPoint)
+		private bool CreateVacuumErrorStatus(int deviceRef, TuyaDeviceBitmapDataPoint tuyaDeviceBitmapDataPoint)
 		{
 			// Only bitmaps with exactly 8 labels get named error states. Others get no pairs.
 			if (tuyaDeviceBitmapDataPoint.LabelValues.Count != 8)
 				return false;
 
-			for (int i = 0; i < vacumErrorStatus.Length; i++)
+			for (int i = 0; i < vacuumErrorStatus.Length; i++)
 			{
 				VSPair pair = new VSPair(ePairStatusControl.Status);
 
@@ -614,7 +614,7 @@ namespace HSPI_RendarenTuya
 				// Entry 0 means no error, and entry i means bit i-1. For example entry 3 gets the
 				// value 4.
 				pair.Value = i == 0 ? i : 1 << (i - 1);
-				pair.Status = vacumErrorStatus[i];
+				pair.Status = vacuumErrorStatus[i];
 				HS.DeviceVSP_AddPair(deviceRef, pair);
 			}
 

@@ -47,9 +47,9 @@ namespace HSPI_RendarenTuya
                     // and only the ref itself is controlled.
                     if (!pluginData.RendarenLinksCache.ContainsKey(ctrl.Ref))
                     {
-                        var isAvailabe = pluginData.RendarenLinks.RendarenLinksExists(HS);
+                        var isAvailable = pluginData.RendarenLinks.RendarenLinksExists(HS);
 
-                        if (isAvailabe)
+                        if (isAvailable)
                         {
                             var xlinkInfo = pluginData.RendarenLinks.GetCrossLinkedPeers(HS, ctrl.Ref, true, true);
 
@@ -351,16 +351,16 @@ namespace HSPI_RendarenTuya
             }
         }
 
-        private string BuildTuyaDeviceAndDataPontId(string tuyaDeviceId, int dataPontIndex)
+        private string BuildTuyaDeviceAndDataPointId(string tuyaDeviceId, int dataPointIndex)
         {
             // A negative index means the whole device, so the bare device id is returned.
             // Otherwise the result is "id:index", e.g. ("abc", 3) gives "abc:3".
-            if (dataPontIndex < 0)
+            if (dataPointIndex < 0)
             {
                 return tuyaDeviceId;
             }
 
-            return new StringBuilder().Append(tuyaDeviceId).Append(':').Append(dataPontIndex).ToString();
+            return new StringBuilder().Append(tuyaDeviceId).Append(':').Append(dataPointIndex).ToString();
         }
 
 
@@ -484,7 +484,7 @@ namespace HSPI_RendarenTuya
                 {
                     tabTitle = "Schema",
                     tabDIVID = HtmlId("div_schema"),
-                    tabContent = BuildScemaTabContent(PageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint)
+                    tabContent = BuildSchemaTabContent(PageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint)
                 };
 
                 tabs.tabs.Add(tabSchema);
@@ -563,7 +563,7 @@ namespace HSPI_RendarenTuya
             return stb.ToString();
         }
 
-        private string BuildScemaTabContent(string pageName, bool isAdmin, TuyaDevice tuyaDevice, TuyaDeviceDataPoint tuyaDeviceDataPoint)
+        private string BuildSchemaTabContent(string pageName, bool isAdmin, TuyaDevice tuyaDevice, TuyaDeviceDataPoint tuyaDeviceDataPoint)
         {
             StringBuilder stb = new StringBuilder();
 

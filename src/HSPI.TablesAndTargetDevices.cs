@@ -14,11 +14,11 @@ namespace HSPI_RendarenTuya
 		private static readonly int MAX_CACHED_DEVICES = 128;
 		private static readonly int MAX_CACHED_DATAPOINTS = 128;
 
-		private static readonly string[] iViewVacumProductIds = {
+		private static readonly string[] iViewVacuumProductIds = {
 			"i8ON8tHZ3zV6kFmA",
 			"gGUj6WJeZHA1QBDU"
 		};
-		private static readonly HashSet<string> iViewVacumDevices = new HashSet<string>(iViewVacumProductIds, StringComparer.OrdinalIgnoreCase);
+		private static readonly HashSet<string> iViewVacuumDevices = new HashSet<string>(iViewVacuumProductIds, StringComparer.OrdinalIgnoreCase);
 
 		private static readonly string ROOT_DEVICE_STRING = "Root Device";
 
@@ -33,13 +33,13 @@ namespace HSPI_RendarenTuya
 		private static string[] sdStatusNames = { "Normal", "Error", "Insufficient space", "Formatting", "No SD Card" };
 		private static string[] sdStatusGraphics = { "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/alarm.png", "/images/HomeSeer/status/alarm.png", "/images/HomeSeer/status/counters.png", "/images/HomeSeer/status/eject.png" };
 
-		private static string[] vacumDirectionStatus = { "Unknown", "Forward", "Back", "Left", "Right", "Stop" };
-		private static string[] vacumDirectionGraphics = { "/images/HomeSeer/status/nostatus.gif", "/images/HomeSeer/status/swipe-up.png", "/images/HomeSeer/status/swipe-down.png", "/images/HomeSeer/status/swipe-left.png", "/images/HomeSeer/status/swipe-right.png", "/images/HomeSeer/status/stop.png" };
-		private static ePairControlUseLatest[] vacumDirectionControlUse = { ePairControlUseLatest.Not_Specified, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._Off };
-		private static string[] vacumModeStatus = { "Stop", "Automatic Cleaning", "Fixed Cleaning", "Single Cleaning", "Side Cleaning", "Automatic Recharging" };
-		private static string[] vacumModeGraphics = { "/images/HomeSeer/status/stop.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/electricity.gif" };
-		private static ePairControlUseLatest[] vacumModeControlUse = { ePairControlUseLatest._Off, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate };
-		private static string[] vacumErrorStatus = { "No Error", "Left Scan Error", "Rught Scan Error", "Middle Scan Error", "Left Wheel Error", "Right Wheel Error", "Fan Error", "Drop Error", "Lifted Error"};
+		private static string[] vacuumDirectionStatus = { "Unknown", "Forward", "Back", "Left", "Right", "Stop" };
+		private static string[] vacuumDirectionGraphics = { "/images/HomeSeer/status/nostatus.gif", "/images/HomeSeer/status/swipe-up.png", "/images/HomeSeer/status/swipe-down.png", "/images/HomeSeer/status/swipe-left.png", "/images/HomeSeer/status/swipe-right.png", "/images/HomeSeer/status/stop.png" };
+		private static ePairControlUseLatest[] vacuumDirectionControlUse = { ePairControlUseLatest.Not_Specified, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._Off };
+		private static string[] vacuumModeStatus = { "Stop", "Automatic Cleaning", "Fixed Cleaning", "Single Cleaning", "Side Cleaning", "Automatic Recharging" };
+		private static string[] vacuumModeGraphics = { "/images/HomeSeer/status/stop.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/ok.png", "/images/HomeSeer/status/electricity.gif" };
+		private static ePairControlUseLatest[] vacuumModeControlUse = { ePairControlUseLatest._Off, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate, ePairControlUseLatest._On_Alternate };
+		private static string[] vacuumErrorStatus = { "No Error", "Left Scan Error", "Rught Scan Error", "Middle Scan Error", "Left Wheel Error", "Right Wheel Error", "Fan Error", "Drop Error", "Lifted Error"};
 
 		internal static readonly ISet<int> EMPTY_INT_SET = new HashSet<int>();
 

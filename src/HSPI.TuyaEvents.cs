@@ -154,7 +154,7 @@ namespace HSPI_RendarenTuya
                 {
                     var dataPointCode = dataPoint.Item1;
 
-                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(BuildTuyaDeviceAndDataPontId(device.Id, dataPointCode));
+                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(BuildTuyaDeviceAndDataPointId(device.Id, dataPointCode));
 
                     //There is no device with this data point code
                     if (devId < 1)
@@ -280,7 +280,7 @@ namespace HSPI_RendarenTuya
                                 // so one status pair matches. For example 0b1010_0000 becomes 128.
                                 // Bit 0 alone, or any bits only above bit 7, becomes 1.
                                 if ( tuyaDataPoint.Code == "Error" &&
-                                     iViewVacumDevices.Contains(device.ProductId) &&
+                                     iViewVacuumDevices.Contains(device.ProductId) &&
                                      valueU64 != 0)
                                 {
                                     if ((valueU64 & (1 << 7)) != 0)
@@ -351,19 +351,19 @@ namespace HSPI_RendarenTuya
                             // matched as On and Off.
                             if (tuyaDataPoint.Mode.Contains("w"))
                             {
-                                string valueEqContrlString = null;
+                                string valueEqControlString = null;
                                 if (value is bool b)
                                 {
-                                    valueEqContrlString = b ? "On" : "Off";
+                                    valueEqControlString = b ? "On" : "Off";
                                 }
                                 else
                                 {
-                                    valueEqContrlString = value.ToString();
+                                    valueEqControlString = value.ToString();
                                 }
 
                                 // value.ToString() returns null only for a type whose ToString
                                 // returns null; such data points are skipped.
-                                if (valueEqContrlString == null)
+                                if (valueEqControlString == null)
                                 {
                                     continue;
                                 }
@@ -374,7 +374,7 @@ namespace HSPI_RendarenTuya
                                     continue;
                                 }
 
-                                var foundControl = GetSingleControl(deviceInfo, valueEqContrlString);
+                                var foundControl = GetSingleControl(deviceInfo, valueEqControlString);
                                 if (foundControl != null)
                                 {
                                     SetDeviceValueAndFilter(devId, foundControl.ControlValue, true);

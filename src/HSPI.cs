@@ -479,7 +479,7 @@ namespace HSPI_RendarenTuya
                     if (dataPoint.DataPointIndex < 0)
                         continue;
 
-                    var tuyaDeviceAndDataPointId = BuildTuyaDeviceAndDataPontId(tuyaDevice.Id, dataPoint.DataPointIndex);
+                    var tuyaDeviceAndDataPointId = BuildTuyaDeviceAndDataPointId(tuyaDevice.Id, dataPoint.DataPointIndex);
                     var childDevice = DeviceInfoCache.GetDeviceInfo(pluginData.DeviceMappings.GetHomeSeerDevice(tuyaDeviceAndDataPointId));
                     if (childDevice == null)
                         continue;

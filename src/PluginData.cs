@@ -311,11 +311,11 @@ namespace HSPI_RendarenTuya
         SortedDictionary<string, Account> AccountList { get; set; }
         internal List<Task> RunningTaskList { get; set; }
         internal CancellationTokenSource CancellationTokenSource { get; private set; }
-        internal AccountState(SortedDictionary<string, Account> acountList)
+        internal AccountState(SortedDictionary<string, Account> accountList)
         {
             // The passed dictionary is copied with a case-insensitive comparer, so account ids
             // differing only in case collide.
-            AccountList = new SortedDictionary<string, Account>(acountList, StringComparer.OrdinalIgnoreCase);
+            AccountList = new SortedDictionary<string, Account>(accountList, StringComparer.OrdinalIgnoreCase);
             RunningTaskList = new List<Task>();
             CancellationTokenSource = new CancellationTokenSource();
         }
