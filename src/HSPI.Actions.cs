@@ -33,7 +33,7 @@ namespace HSPI_RendarenTuya
             // The mapping is looked up before the button checks, so a device with no Tuya device
             // behind it cancels even on Done.
             var tuyaDeviceDesc = pluginData.DeviceMappings.GetTuyaDevice(@ref);
-            TuyaDevice tuyaDevice = GetTuyaDeviceById(tuyaDeviceDesc.Item1);
+            TuyaDevice tuyaDevice = GetTuyaDeviceById(tuyaDeviceDesc.tuyaDeviceId);
             if (tuyaDevice == null)
             {
                 return (Enums.ConfigDevicePostReturn.DoneAndCancel);
@@ -179,9 +179,7 @@ namespace HSPI_RendarenTuya
                     tui.BuildValueSelector(stb, TuyaUi.FLASH_SCENE_MODE, rgbConfig.Mode.ToString(), true, "FlashMode", 200);
                     stb.Append("<br>");
 
-                    int l = rgbConfig.RgbCount;
-                    int i = 0;
-                    for (; i < l; i++)
+                    for (int i = 0; i < rgbConfig.RgbCount; i++)
                     {
                         stb.AppendFormat("Color #{0}:&nbsp;", i + 1);
                         // Colors are shown as 6 hex digits. For example, 0xFF8000 becomes
@@ -211,9 +209,8 @@ namespace HSPI_RendarenTuya
                         // Compacting here moves the entries to the front so that row indexes match
                         // the indexes the post handler reads back.
                         timeConfig.CompactSchedules();
-                        int m = timeConfig.GetMaximumSchedules;
-                        int j = 0;
-                        for (; j < m; j++)
+                        int maximumSchedules = timeConfig.GetMaximumSchedules;
+                        for (int j = 0; j < maximumSchedules; j++)
                         {
                             stb.Append("<tr style='outline: thin solid'>");
                             var sched = timeConfig.Schedule[j];
@@ -271,19 +268,19 @@ namespace HSPI_RendarenTuya
                             }
                             stb.Append("</td>");
 
-                            var circle = sched as CycleEntry;
+                            var cycleEntry = sched as CycleEntry;
 
                             stb.Append("<td style='width:105px'>"); // Cycle open time
-                            if (circle != null)
+                            if (cycleEntry != null)
                             {
-                                stb.Append(BuildTimeSpanPicker(tui.PageName, "Open Time:", $"OpenTime_{j}_" + uniqueControlId, circle.OpenTime.ToTimeSpan()));
+                                stb.Append(BuildTimeSpanPicker(tui.PageName, "Open Time:", $"OpenTime_{j}_" + uniqueControlId, cycleEntry.OpenTime.ToTimeSpan()));
                             }
                             stb.Append("</td>");
 
                             stb.Append("<td style='width:105px'>"); // Cycle off time
-                            if (circle != null)
+                            if (cycleEntry != null)
                             {
-                                stb.Append(BuildTimeSpanPicker(tui.PageName, "Off Time:", $"OffTime_{j}_" + uniqueControlId, circle.OffTime.ToTimeSpan()));
+                                stb.Append(BuildTimeSpanPicker(tui.PageName, "Off Time:", $"OffTime_{j}_" + uniqueControlId, cycleEntry.OffTime.ToTimeSpan()));
                             }
                             stb.Append("</td>");
 
@@ -298,7 +295,7 @@ namespace HSPI_RendarenTuya
                             // the last allowed row, or on the last filled row before a null. That
                             // works because the schedule list was compacted above, so no filled
                             // entries follow a null.
-                            if (sched == null || j == m - 1 || timeConfig.Schedule[j + 1] == null)
+                            if (sched == null || j == maximumSchedules - 1 || timeConfig.Schedule[j + 1] == null)
                             {
                                 stb.Append(Web_UI_Util.FormButton(tui.PageName, "AddSchedule" + uniqueControlId, "", true, "\\images\\HomeSeer\\ui\\Add.png", "",
                                     "Add a new schedule entry", true, "", true));
@@ -415,9 +412,9 @@ namespace HSPI_RendarenTuya
             // Target values are '|'-separated tokens such as "HomeSeer:123" or "Tag:Kitchen".
             // Tokens that don't parse are dropped, and the sets remove duplicates. A post that has
             // the key always replaces both the device list and the tag list.
-            if (Web_UI_Util.GetWebDataByPartialKey(postData, "TargetSelect", out var s2) && !String.IsNullOrWhiteSpace(s2))
+            if (Web_UI_Util.GetWebDataByPartialKey(postData, "TargetSelect", out var targets) && !String.IsNullOrWhiteSpace(targets))
             {
-                var strings = s2.Split(new char[] { '|' });
+                var strings = targets.Split(new char[] { '|' });
                 var devices = new HashSet<int>();
                 var tags = new HashSet<string>();
                 foreach (var str in strings)
@@ -459,20 +456,20 @@ namespace HSPI_RendarenTuya
             {
                 case (int)TuyaUi.ACTION_NUMBER.RGB_Flash:
                     var rgbConfig = config as RgbFlashActionConfigurationData;
-                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashScene", out var s3) && !String.IsNullOrWhiteSpace(s3) && TuyaUi.FLASH_SCENES_INDEX_REVERSED.Get(s3) != null)
+                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashScene", out var flashScene) && !String.IsNullOrWhiteSpace(flashScene) && TuyaUi.FLASH_SCENES_INDEX_REVERSED.Get(flashScene) != null)
                     {
-                        rgbConfig.Code = s3;
+                        rgbConfig.Code = flashScene;
                     }
 
                     // Delay is stored as a byte, so the value must be in 0-255. Any value outside
                     // that range leaves the old delay as it was.
-                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashRate", out var s4) && !String.IsNullOrWhiteSpace(s4) && Int32.TryParse(s4, out var value)
+                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashRate", out var flashRate) && !String.IsNullOrWhiteSpace(flashRate) && Int32.TryParse(flashRate, out var value)
                             && value >= 0 && value <= 255) // [0-255]
                     {
                         rgbConfig.Delay = (byte)value;
                     }
 
-                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashMode", out var s5) && !String.IsNullOrWhiteSpace(s5) && Int32.TryParse(s5, out var mode)
+                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "FlashMode", out var flashMode) && !String.IsNullOrWhiteSpace(flashMode) && Int32.TryParse(flashMode, out var mode)
                         && mode >= 1 && mode <= 4) // [1-4]
                     {
                         rgbConfig.Mode = (byte)mode;
@@ -481,14 +478,14 @@ namespace HSPI_RendarenTuya
                     // Only 6 color slots are read, however many the post contains.
                     for (int i = 0; i < 6; i++)
                     {
-                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"Rgb_{i}_", out var s6) && !String.IsNullOrWhiteSpace(s6))
+                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"Rgb_{i}_", out var rgb) && !String.IsNullOrWhiteSpace(rgb))
                         {
                             try
                             {
                                 // The picker may post extra text after a comma, so only the first
                                 // field is parsed. Values of 0x01000000 or more are rejected so
                                 // that the color fits in 24 bits.
-                                var color = Convert.ToInt32(s6.Split(new char[] { ',' })[0], fromBase: 16);
+                                var color = Convert.ToInt32(rgb.Split(new char[] { ',' })[0], fromBase: 16);
                                 if (color >= 0 && color < 0x01000000)
                                 {
                                     rgbConfig.Rgbs[i] = color;
@@ -510,27 +507,27 @@ namespace HSPI_RendarenTuya
                 case (int)TuyaUi.ACTION_NUMBER.Socket_Clear_Schedule:
                     var timeConfig = config as SocketTimeActionConfigurationData;
 
-                    int m = timeConfig.GetMaximumSchedules;
-                    for (int i = 0; i < m; i++)
+                    int maximumSchedules = timeConfig.GetMaximumSchedules;
+                    for (int i = 0; i < maximumSchedules; i++)
                     {
                         var sched = timeConfig.Schedule[i];
                         if (sched == null)
                         {
                             continue;
                         }
-                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"SwitchNumber_{i}_", out var s10) && !String.IsNullOrWhiteSpace(s10))
+                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"SwitchNumber_{i}_", out var switchNumber) && !String.IsNullOrWhiteSpace(switchNumber))
                         {
                             // An out-of-range switch number skips the rest of this entry's fields,
                             // including its delete check.
-                            if (!Byte.TryParse(s10, out byte val) || val < 1 || val > TuyaUi.SCHEDULE_SWITCH_NUMBER.Count)
+                            if (!Byte.TryParse(switchNumber, out byte val) || val < 1 || val > TuyaUi.SCHEDULE_SWITCH_NUMBER.Count)
                             {
                                 continue;
                             }
                             sched.SwitchNumber = val;
                         }
-                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"Days_{i}_", out var s11) && !String.IsNullOrWhiteSpace(s11))
+                        if (Web_UI_Util.GetWebDataByPartialKey(postData, $"Days_{i}_", out var days) && !String.IsNullOrWhiteSpace(days))
                         {
-                            var strDays = s11.Split(new char[] { '|' });
+                            var strDays = days.Split(new char[] { '|' });
 
                             // The posted days replace the old mask, so a day that is unchecked in
                             // the form is cleared. A "0" token resets the mask to one time and
@@ -558,16 +555,16 @@ namespace HSPI_RendarenTuya
                             sched.EndTime = h;
                         }
 
-                        var circle = sched as CycleEntry;
-                        if (circle != null)
+                        var cycleEntry = sched as CycleEntry;
+                        if (cycleEntry != null)
                         {
                             if (ParseTime(postData, $"OpenTime_{i}_", out h))
                             {
-                                circle.OpenTime = h;
+                                cycleEntry.OpenTime = h;
                             }
                             if (ParseTime(postData, $"OffTime_{i}_", out h))
                             {
-                                circle.OffTime = h;
+                                cycleEntry.OffTime = h;
                             }
                         }
                         // Deletion happens after the fields are read, and the list is compacted
@@ -585,9 +582,9 @@ namespace HSPI_RendarenTuya
                         timeConfig.AddEntry();
                     }
 
-                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "ScheduleType", out var s12) && !String.IsNullOrWhiteSpace(s12) && TuyaUi.SCHEDULE_TYPE_REVERSED.Get(s12) != null)
+                    if (Web_UI_Util.GetWebDataByPartialKey(postData, "ScheduleType", out var scheduleType) && !String.IsNullOrWhiteSpace(scheduleType) && TuyaUi.SCHEDULE_TYPE_REVERSED.Get(scheduleType) != null)
                     {
-                        timeConfig.Code = s12;
+                        timeConfig.Code = scheduleType;
                     }
                     break;
             }
@@ -726,10 +723,10 @@ namespace HSPI_RendarenTuya
 
         private HomeSeerAPI.CAPI.CAPIControl GetCapiControlForTuyaDataPointCode(DeviceInfo deviceInfo, ActionConfigurationData actionConfigurationData, String controlString)
         {
-            var tuyaDataPoint = GetTuyaDeviceAndDataPointForHomeSeerDevice(deviceInfo.ReferenceId);
+            var tuyaDeviceAndDataPoint = GetTuyaDeviceAndDataPointForHomeSeerDevice(deviceInfo.ReferenceId);
             // The first data point whose code matches the action code is used. If none match, the
             // result is null.
-            foreach (var tuyaDevicePoint in tuyaDataPoint.Item1.TuyaDeviceDataPoints)
+            foreach (var tuyaDevicePoint in tuyaDeviceAndDataPoint.TuyaDevice.TuyaDeviceDataPoints)
             {
                 if (String.Equals(tuyaDevicePoint.Code, actionConfigurationData.Code))
                 {
@@ -741,7 +738,7 @@ namespace HSPI_RendarenTuya
                         return null;
                     }
 
-                    var fullId = BuildTuyaDeviceAndDataPointId(tuyaDataPoint.Item1.Id, tuyaDevicePoint.DataPointIndex);
+                    var fullId = BuildTuyaDeviceAndDataPointId(tuyaDeviceAndDataPoint.TuyaDevice.Id, tuyaDevicePoint.DataPointIndex);
                     var tuyaDataPointAssociatedHSDeviceId = pluginData.DeviceMappings.GetHomeSeerDevice(fullId);
                     // A data point with no HomeSeer device mapped to it cannot be controlled, so
                     // nothing is returned.

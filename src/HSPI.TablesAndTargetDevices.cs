@@ -46,17 +46,17 @@ namespace HSPI_RendarenTuya
 		internal static readonly ISet<string> EMPTY_STRING_SET = new HashSet<string>();
 
 		private void CachedDeviceMultSelItems(
-			ref Scheduler.clsJQuery.jqMultiSelect Msel,
-			string Id,
-			ISet<int> Devices,
-			ISet<string> Tags,
+			ref Scheduler.clsJQuery.jqMultiSelect multiSelect,
+			string id,
+			ISet<int> selectedDevices,
+			ISet<string> selectedTags,
 			string filter,
 			string dataPointCodeStart
 		)
 		{
 			long tagsChangeCount;
 			Dictionary<string, ISet<int>> tags = tagsApiCache.GetTagsAndDevices(HS, false, out tagsChangeCount);
-			string cacheKey = mSelCache.BuildKey("CachedTargetDeviceMultSelItems", Id, Devices, Tags, filter, tagsChangeCount, dataPointCodeStart);
+			string cacheKey = mSelCache.BuildKey("CachedTargetDeviceMultSelItems", id, selectedDevices, selectedTags, filter, tagsChangeCount, dataPointCodeStart);
 			// The cache key already holds the tag change count, and the device info change count
 			// is checked here, so a renamed device or a changed tag set forces a rebuild.
 			if (!mSelCache.Get(cacheKey, DeviceInfoCache.ChangeCount, out Scheduler.clsJQuery.jqMultiSelect cached))
@@ -66,18 +66,18 @@ namespace HSPI_RendarenTuya
 
 				// Items are cleared from the caller's control before filling it, and that same
 				// object is then stored in the cache, so a later hit hands back this instance.
-				Msel.ClearItems();
+				multiSelect.ClearItems();
 				try
 				{
 					HashSet<string> deviceFilters = BuildDeviceFilter(filter);
 
-					if (Devices == null)
+					if (selectedDevices == null)
 					{
-						Devices = EMPTY_INT_SET;
+						selectedDevices = EMPTY_INT_SET;
 					}
-					if (Tags == null)
+					if (selectedTags == null)
 					{
-						Tags = EMPTY_STRING_SET;
+						selectedTags = EMPTY_STRING_SET;
 					}
 
 					if (tags != null) 
@@ -86,19 +86,19 @@ namespace HSPI_RendarenTuya
 						{
 							// A tag already selected is always listed even when it fails the
 							// filter, so filtering never drops a saved selection from the list.
-							if (Tags.Contains(tag) || TagFilterMatches(deviceFilters, tag))
+							if (selectedTags.Contains(tag) || TagFilterMatches(deviceFilters, tag))
 							{
-								bool selected = Tags.Contains(tag);
+								bool selected = selectedTags.Contains(tag);
 								allTags.Add(new Tuple<string, string, bool>(tag, tag, selected));
 							}
 						}
 					}
 
 					List<int> hsDevices = new List<int>();
-					ISet<int> hsDevices2 = pluginData.DeviceMappings.GetHomeSeerDevicesByDataPointCode(dataPointCodeStart, true);
-					if (hsDevices2 != null)
+					ISet<int> devicesForCode = pluginData.DeviceMappings.GetHomeSeerDevicesByDataPointCode(dataPointCodeStart, true);
+					if (devicesForCode != null)
 					{
-						hsDevices.AddRange(hsDevices2);
+						hsDevices.AddRange(devicesForCode);
 					}
 					// Sorting here by FullName only orders the walk; the final order comes from
 					// the DecoratedFullName sort below, and a device with no info sorts as an
@@ -117,9 +117,9 @@ namespace HSPI_RendarenTuya
 						if (d != null)
 						{
 							// As with tags, a selected device stays visible whatever the filter.
-							if (Devices.Contains(d.ReferenceId) || DeviceFilterMatches(deviceFilters, d))
+							if (selectedDevices.Contains(d.ReferenceId) || DeviceFilterMatches(deviceFilters, d))
 							{
-								bool selected = Devices.Contains(d.ReferenceId);
+								bool selected = selectedDevices.Contains(d.ReferenceId);
 
 								allDevices.Add(new Tuple<int, string, bool>(d.ReferenceId, d.DecoratedFullName, selected));
 							}
@@ -127,16 +127,16 @@ namespace HSPI_RendarenTuya
 
 					}
 
-					foreach (Tuple<string, string, bool> stuff in allTags.OrderBy(x => x.Item1).ToList())
+					foreach (Tuple<string, string, bool> tagItem in allTags.OrderBy(x => x.Item1).ToList())
 					{
 						// Values carry a "Tag:" or "HomeSeer:" prefix so a tag named "12" can't be
 						// confused with device reference 12.
-						Msel.AddItem(stuff.Item2, "Tag:" + stuff.Item1, stuff.Item3);
+						multiSelect.AddItem(tagItem.Item2, "Tag:" + tagItem.Item1, tagItem.Item3);
 					}
 
-					foreach (Tuple<int, string, bool> stuff in allDevices.OrderBy(x => x.Item2).ToList())
+					foreach (Tuple<int, string, bool> deviceItem in allDevices.OrderBy(x => x.Item2).ToList())
 					{
-						Msel.AddItem(stuff.Item2, "HomeSeer:" + stuff.Item1, stuff.Item3);
+						multiSelect.AddItem(deviceItem.Item2, "HomeSeer:" + deviceItem.Item1, deviceItem.Item3);
 					}
 				}
 				catch (Exception ex)
@@ -145,11 +145,11 @@ namespace HSPI_RendarenTuya
 				}
 				// The list is cached even after an exception, so a partial list is reused until
 				// the key or the change count moves.
-				mSelCache.Put(cacheKey, DeviceInfoCache.ChangeCount, Msel);
+				mSelCache.Put(cacheKey, DeviceInfoCache.ChangeCount, multiSelect);
 			}
 			else
 			{
-				Msel = cached;
+				multiSelect = cached;
 			}
 		}
 
@@ -157,23 +157,23 @@ namespace HSPI_RendarenTuya
 		/// Splits a '|' separated filter into distinct terms; null, blank or all-separator input
 		/// gives an empty set, which matches everything.
 		/// </summary>
-		private HashSet<string> BuildDeviceFilter(string DeviceFilters)
+		private HashSet<string> BuildDeviceFilter(string deviceFilters)
 		{
 			HashSet<string> filters = new HashSet<string>();
-			if (string.IsNullOrWhiteSpace(DeviceFilters))
+			if (string.IsNullOrWhiteSpace(deviceFilters))
 			{
 				return filters;
 			}
 			// "a||b" yields {"a","b"} because empty entries are dropped, while " " survives Split
 			// and is skipped by the whitespace check.
-			string[] filterArr = DeviceFilters.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
+			string[] filterArr = deviceFilters.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
 			foreach (string filter in filterArr)
 			{
 				if (string.IsNullOrWhiteSpace(filter))
 				{
 					continue;
 				}
-				filters.Add(filter.ToString());
+				filters.Add(filter);
 			}
 
 
