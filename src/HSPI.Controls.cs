@@ -239,18 +239,18 @@ namespace HSPI_RendarenTuya
                         sortPosition = tuyaDeviceDataPointCommands[ci].SortOrder;
                         i++;
                     }
-                    VSVGPairs.VSPair StatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
-                    StatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
-                    StatusPair.ControlUse = ePairControlUse.Not_Specified;
-                    StatusPair.Value = tuyaDeviceDataPointCommands[ci].CommandValue;
-                    StatusPair.Render = Enums.CAPIControlType.Single_Text_from_List;
-                    StatusPair.Status = tuyaDeviceDataPointCommands[ci].CommandName;
-                    StatusPair.IncludeValues = false;
-                    StatusPair.Render_Location.Row = 1 + i / 4;
-                    StatusPair.Render_Location.Column = 1 + i % 4;
-                    StatusPair.Render_Location.ColumnSpan = 3;
-                    StatusPair.StringListAdd = tuyaDeviceDataPointCommands[ci].CommandName;
-                    HS.DeviceVSP_AddPair(deviceRef, StatusPair);
+                    VSVGPairs.VSPair listEntryPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
+                    listEntryPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
+                    listEntryPair.ControlUse = ePairControlUse.Not_Specified;
+                    listEntryPair.Value = tuyaDeviceDataPointCommands[ci].CommandValue;
+                    listEntryPair.Render = Enums.CAPIControlType.Single_Text_from_List;
+                    listEntryPair.Status = tuyaDeviceDataPointCommands[ci].CommandName;
+                    listEntryPair.IncludeValues = false;
+                    listEntryPair.Render_Location.Row = 1 + i / 4;
+                    listEntryPair.Render_Location.Column = 1 + i % 4;
+                    listEntryPair.Render_Location.ColumnSpan = 3;
+                    listEntryPair.StringListAdd = tuyaDeviceDataPointCommands[ci].CommandName;
+                    HS.DeviceVSP_AddPair(deviceRef, listEntryPair);
                 }
                 else
                 {
@@ -277,8 +277,8 @@ namespace HSPI_RendarenTuya
             // A mode containing "w" means the device accepts writes. Only then are the pair and
             // its slider made controllable. The returned flag reports the same thing to the
             // caller.
-            bool isManaged = tuyaDeviceValueDataPoint.Mode.Contains("w");
-            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isManaged ? ePairStatusControl.Both : ePairStatusControl.Status);
+            bool isControllable = tuyaDeviceValueDataPoint.Mode.Contains("w");
+            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isControllable ? ePairStatusControl.Both : ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.Range;
             valueStatusPair.RangeStatusPrefix = string.Empty;
             // Only a non-blank suffix is shown, with a single space in front of it. A null or
@@ -288,7 +288,7 @@ namespace HSPI_RendarenTuya
             valueStatusPair.RangeEnd = tuyaDeviceValueDataPoint.Max;
             valueStatusPair.RangeStatusDecimals = 1;
             valueStatusPair.RangeStatusDivisor = divisor;
-            if (isManaged)
+            if (isControllable)
             {
                 valueStatusPair.ControlUse = ePairControlUse._Dim;
                 valueStatusPair.Render = Enums.CAPIControlType.ValuesRangeSlider;
@@ -299,7 +299,7 @@ namespace HSPI_RendarenTuya
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
 
-            if (isManaged)
+            if (isControllable)
             {
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
@@ -337,7 +337,7 @@ namespace HSPI_RendarenTuya
             valueGraphicStatusPair.RangeEnd = int.MaxValue;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/nostatus.gif";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
-            return isManaged;
+            return isControllable;
         }
 
         /// <summary>
@@ -346,15 +346,15 @@ namespace HSPI_RendarenTuya
         /// </summary>
         private bool CreateBrightValueControls(int deviceRef, TuyaDeviceValueDataPoint tuyaDeviceValueDataPoint)
         {
-            bool isManaged = tuyaDeviceValueDataPoint.Mode.Contains("w");
-            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isManaged ? ePairStatusControl.Both : ePairStatusControl.Status);
+            bool isControllable = tuyaDeviceValueDataPoint.Mode.Contains("w");
+            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isControllable ? ePairStatusControl.Both : ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.Range;
             valueStatusPair.RangeStart = tuyaDeviceValueDataPoint.Min;
             valueStatusPair.RangeEnd = tuyaDeviceValueDataPoint.Max;
             valueStatusPair.RangeStatusPrefix = string.Empty;
             valueStatusPair.RangeStatusSuffix = string.Empty;
             valueStatusPair.RangeStatusDecimals = 1;
-            if (isManaged)
+            if (isControllable)
             {
                 valueStatusPair.ControlUse = ePairControlUse._Dim;
                 valueStatusPair.Render = Enums.CAPIControlType.ValuesRangeSlider;
@@ -365,7 +365,7 @@ namespace HSPI_RendarenTuya
             HS.DeviceVSP_AddPair(deviceRef, valueStatusPair);
 
 
-            if (isManaged)
+            if (isControllable)
             {
                 valueStatusPair = new VSVGPairs.VSPair(ePairStatusControl.Control);
                 valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
@@ -438,7 +438,7 @@ namespace HSPI_RendarenTuya
                 valueGraphicStatusPair.Graphic = imageFileName.Append(".png").ToString();
                 HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
             }
-            return isManaged;
+            return isControllable;
         }
 
         private bool CreateBatteryStatus(int deviceRef, TuyaDeviceValueDataPoint tuyaDeviceValueDataPoint)
@@ -484,14 +484,14 @@ namespace HSPI_RendarenTuya
 
         private bool CreateStringControls(int deviceRef, TuyaDeviceStringDataPoint tuyaDeviceStringDataPoint)
         {
-            bool isManaged = tuyaDeviceStringDataPoint.Mode.Contains("w");
+            bool isControllable = tuyaDeviceStringDataPoint.Mode.Contains("w");
             // A writable string point is rendered as a text box, with a value of 1 meaning text is
             // present. IncludeValues is false so the value itself isn't shown beside the text.
-            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isManaged ? ePairStatusControl.Control : ePairStatusControl.Status);
+            VSVGPairs.VSPair valueStatusPair = new VSVGPairs.VSPair(isControllable ? ePairStatusControl.Control : ePairStatusControl.Status);
             valueStatusPair.PairType = VSVGPairs.VSVGPairType.SingleValue;
             valueStatusPair.ControlUse = ePairControlUse.Not_Specified;
             valueStatusPair.Value = 1;
-            if (isManaged)
+            if (isControllable)
             {
                 valueStatusPair.Render = Enums.CAPIControlType.TextBox_String;
                 valueStatusPair.Render_Location.Row = 1;
@@ -516,13 +516,13 @@ namespace HSPI_RendarenTuya
             valueGraphicStatusPair.Set_Value = 1;
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/status/ok.png";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
-            return isManaged;
+            return isControllable;
         }
 
         private bool CreateScheduleControls(int deviceRef, TuyaDeviceScheduleDataPoint tuyaDeviceScheduleDataPoint)
         {
-            bool isManaged = tuyaDeviceScheduleDataPoint.Mode.Contains("w");
-            if (isManaged)
+            bool isControllable = tuyaDeviceScheduleDataPoint.Mode.Contains("w");
+            if (isControllable)
             {
                 // Value 0 is a hidden control entry with no rendering and no location. Value 1 is
                 // the Clear Schedules button. In the icon pairs below, 1 shows ok, 2 shows the
@@ -570,7 +570,7 @@ namespace HSPI_RendarenTuya
             valueGraphicStatusPair.Graphic = "/images/HomeSeer/ui/calendar.gif";
             HS.DeviceVGP_AddPair(deviceRef, valueGraphicStatusPair);
 
-            return isManaged;
+            return isControllable;
         }
     }
 }
