@@ -111,10 +111,10 @@ namespace HSPI_RendarenTuya
             var sb = new StringBuilder();
 
             sb.Append(this.White1.ToString("x2").Substring(0, 2));
-            sb.Append(this.White2.ToString("x2".Substring(0, 2)));
-            sb.Append(this.Delay.ToString("x2".Substring(0, 2)));
+            sb.Append(this.White2.ToString("x2"));
+            sb.Append(this.Delay.ToString("x2"));
 
-            sb.Append(this.Mode.ToString("x2".Substring(0, 2)));
+            sb.Append(this.Mode.ToString("x2"));
 
             for (int colorIndex = 0; colorIndex < colorCount; colorIndex++)
             {

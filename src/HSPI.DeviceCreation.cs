@@ -52,11 +52,8 @@ namespace HSPI_RendarenTuya
                         // The root data point is optional; with null, CreateDevicePairs adds no
                         // value pairs to the parent.
                         TuyaDeviceDataPoint rootDp = tuyaDevice.TuyaDeviceDataPoints.Contains(DeviceMappings.ROOT_DEVICE) ? tuyaDevice.TuyaDeviceDataPoints[DeviceMappings.ROOT_DEVICE] : null;
-                        (string deviceLocation1, string deviceLocation2, string deviceLocation3) e = this.GetDefaultDeviceLocation(tuyaDevice);
-                        string DeviceLocation = e.deviceLocation1;
-                        string DeviceLocation2 = e.deviceLocation2;
-                        string DeviceLocation3 = e.deviceLocation3;
-                        homeSeerDevice = this.CreateParentDevice(DeviceLocation, tuyaDevice.ProductId, DeviceLocation2, DeviceLocation3, tuyaDeviceId, rootDp);
+                        (string deviceName, string deviceLocation1, string deviceLocation2) = this.GetDefaultDeviceLocation(tuyaDevice);
+                        homeSeerDevice = this.CreateParentDevice(deviceName, tuyaDevice.ProductId, deviceLocation1, deviceLocation2, tuyaDeviceId, rootDp);
                         // The mapping is saved before the device list is persisted, so the next
                         // search by address can use the INI cache.
                         this.StoreHomeSeerDeviceMapping(DeviceMappings.TUYA_ADDRESS_PREFIX + rootAddress, homeSeerDevice);
@@ -281,7 +278,7 @@ namespace HSPI_RendarenTuya
         /// name, trimmed, is used with the account's locations, and a blank location falls back to
         /// the plugin name.
         /// </summary>
-        private (string deviceLocation1, string deviceLocation2, string deviceLocation3) GetDefaultDeviceLocation(TuyaDevice tuyaDevice)
+        private (string deviceName, string deviceLocation1, string deviceLocation2) GetDefaultDeviceLocation(TuyaDevice tuyaDevice)
         {
             if (this.pluginData.RememberDeviceLocations)
             {
@@ -394,11 +391,11 @@ namespace HSPI_RendarenTuya
         /// Creates the root device that the children attach to. Returns the new reference, or 0
         /// when HomeSeer gives none or an exception is logged.
         /// </summary>
-        private int CreateParentDevice(string DeviceName, string productId, string defaultLocation1, string defaultLocation2, string deviceId, TuyaDeviceDataPoint tuyaDeviceDataPoint)
+        private int CreateParentDevice(string deviceName, string productId, string defaultLocation1, string defaultLocation2, string deviceId, TuyaDeviceDataPoint tuyaDeviceDataPoint)
         {
             try
             {
-                int deviceRef = this.HS.NewDeviceRef(DeviceName);
+                int deviceRef = this.HS.NewDeviceRef(deviceName);
                 if (deviceRef > 0)
                 {
                     DeviceClass device = (DeviceClass)this.HS.GetDeviceByRef(deviceRef);

@@ -280,7 +280,7 @@ namespace HSPI_RendarenTuya
                     }
                 }
 
-                var taskComm = new Dictionary<string, Task<(bool Success, int StatusCode)>>();
+                var sendTasks = new Dictionary<string, Task<(bool Success, int StatusCode)>>();
                 foreach (var tuyaDeviceId in devicesToSendAndValues.Keys)
                 {
                     var tuyaDevice = GetTuyaDeviceById(tuyaDeviceId);
@@ -290,7 +290,7 @@ namespace HSPI_RendarenTuya
                     }
 
                     // Devices whose account is shutting down are skipped. Their values are neither
-                    // sent nor written back, because they never get an entry in taskComm.
+                    // sent nor written back, because they never get an entry in sendTasks.
                     if (tuyaDevice.TuyaDevices.CancellationToken.IsCancellationRequested)
                     {
                         continue;
@@ -298,18 +298,17 @@ namespace HSPI_RendarenTuya
 
                     // All devices are sent in parallel. The wait below blocks until every send
                     // finishes, then failures are handled.
-                    taskComm.Add(tuyaDevice.Id,  tuyaDevice.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.NotifyDevicesWithStateChange));
+                    sendTasks.Add(tuyaDevice.Id,  tuyaDevice.ApplyDataPoints(TuyaDeviceApplyDataPointsEnum.NotifyDevicesWithStateChange));
                 }
 
                 
-                var allTask = taskComm.Values.ToArray();
                 // If a send throws, WaitAll raises an AggregateException. The outer catch logs it,
                 // and the write-back of failed sends is then skipped.
-                Task.WaitAll(allTask);
+                Task.WaitAll(sendTasks.Values.ToArray());
 
                 
                 
-                foreach (var tuyaDeviceResultPair in taskComm)
+                foreach (var tuyaDeviceResultPair in sendTasks)
                 {
                     if (tuyaDeviceResultPair.Value.Result.Success)
                     {
@@ -319,9 +318,9 @@ namespace HSPI_RendarenTuya
                     // For a failed send, the requested values are written to each HomeSeer device
                     // that was queued for it.
                     var toChange = devicesToSendAndValues[tuyaDeviceResultPair.Key];
-                    foreach (var ctrl in toChange)
+                    foreach (var requested in toChange)
                     {
-                        switch (ctrl.Item4.DataPointType)
+                        switch (requested.Item4.DataPointType)
                         {
                             case TuyaDeviceDataPointTypeEnum.UNKNOWN_VALUE:
                                 break;
@@ -329,14 +328,14 @@ namespace HSPI_RendarenTuya
                             default:
                                 // NaN means no numeric value was set, so only the values that were
                                 // actually set are written.
-                                if (!Double.IsNaN(ctrl.Item2))
+                                if (!Double.IsNaN(requested.Item2))
                                 {
-                                    SetDeviceValueAndFilter(ctrl.Item1, ctrl.Item2, true);
+                                    SetDeviceValueAndFilter(requested.Item1, requested.Item2, true);
                                 }
 
-                                if (ctrl.Item3 != null)
+                                if (requested.Item3 != null)
                                 {
-                                    SetDeviceString(ctrl.Item1, ctrl.Item3, true);
+                                    SetDeviceString(requested.Item1, requested.Item3, true);
                                 }
                                 break;
                         }
@@ -423,7 +422,7 @@ namespace HSPI_RendarenTuya
 
                 StringBuilder stb = new StringBuilder();
 
-                string PageName = "deviceutility";
+                string pageName = "deviceutility";
 
                 // Bit 2 of userRights marks an admin.
                 bool isAdmin = (userRights & 2) != 0;
@@ -465,7 +464,7 @@ namespace HSPI_RendarenTuya
                 stb.Append(Web_UI_Util.HTML_StartRow());
                 stb.Append(Web_UI_Util.HTML_StartCell("tablecellfirstlast", 5, Web_UI_Util.HTML_Align.Center));
 
-                var tabs = new jqTabs(HtmlId("tabs"), PageNameWithConfigAttributes(PageName, deviceId))
+                var tabs = new jqTabs(HtmlId("tabs"), PageNameWithConfigAttributes(pageName, deviceId))
                 {
                     postOnTabClick = true
                 };
@@ -484,12 +483,12 @@ namespace HSPI_RendarenTuya
                 {
                     tabTitle = "Schema",
                     tabDIVID = HtmlId("div_schema"),
-                    tabContent = BuildSchemaTabContent(PageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint)
+                    tabContent = BuildSchemaTabContent(pageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint)
                 };
 
                 tabs.tabs.Add(tabSchema);
 
-                var scheduleContent = BuildScheduleTabContent(PageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint as TuyaDeviceScheduleDataPoint, out int scheduleCount);
+                var scheduleContent = BuildScheduleTabContent(pageName, isAdmin, tuyaDevice, tuyaDeviceDataPoint as TuyaDeviceScheduleDataPoint, out int scheduleCount);
 
                 // The schedule tab appears only when at least one schedule point exists.
                 if (scheduleCount > 0)
@@ -523,7 +522,7 @@ namespace HSPI_RendarenTuya
 
                 stb.Append("<table><tr><td>");
                 stb.Append("<div id='" + HtmlId("DoneDiv") + "'>");
-                stb.Append(FormButton(PageName, HtmlId("Done"), "Done", true));
+                stb.Append(FormButton(pageName, HtmlId("Done"), "Done", true));
                 stb.Append("</div>");
                 stb.Append("</td></tr>");
                 stb.Append("</table>");

@@ -46,8 +46,6 @@ namespace HSPI_RendarenTuya
                 {
                     return;
                 }
-                var devA = GetTuyaDeviceById(deviceId);
-
                 // ConnectOrCreateDevices may append to the queue through the ref argument; the
                 // queue is read only after this loop.
                 ConnectOrCreateDevices(deviceId, ref dataPointChangedQueue);
@@ -70,9 +68,9 @@ namespace HSPI_RendarenTuya
         {
             // A sender that is not a TuyaDevices object leaves this null, and the log call then
             // throws.
-            TuyaDevices TuyaDevices = sender as TuyaDevices;
+            TuyaDevices tuyaDevices = sender as TuyaDevices;
 
-            Utilities.WriteExceptionLog(this, e, "{0}", TuyaDevices.TuyaClient.AccountId);
+            Utilities.WriteExceptionLog(this, e, "{0}", tuyaDevices.TuyaClient.AccountId);
 
             pluginData.AccountMappings.ClearIdToDeviceCache();
         }
@@ -134,10 +132,10 @@ namespace HSPI_RendarenTuya
         }
 
         /// <summary>
-        /// Maps each changed data point (code, new value, old value) onto its HomeSeer device. The
+        /// Maps each changed data point (index, new value, old value) onto its HomeSeer device. The
         /// type of the data point decides how the value is written.
         /// </summary>
-        private void TuyaDevices_DeviceChangedEvent(object sender, IList<Tuple<int, object, object>> DataPointsChanged)
+        private void TuyaDevices_DeviceChangedEvent(object sender, IList<Tuple<int, object, object>> dataPointsChanged)
         {
             var device = sender as TuyaDevice;
             // Any change marks the account as needing a save. TuyaDevices_Synchronized reads this
@@ -148,20 +146,20 @@ namespace HSPI_RendarenTuya
                 account.SaveNeededLatch = true;
             }
 
-            foreach (var dataPoint in DataPointsChanged)
+            foreach (var dataPoint in dataPointsChanged)
             {
                 try
                 {
-                    var dataPointCode = dataPoint.Item1;
+                    var dataPointIndex = dataPoint.Item1;
 
-                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(BuildTuyaDeviceAndDataPointId(device.Id, dataPointCode));
+                    var devId = pluginData.DeviceMappings.GetHomeSeerDevice(BuildTuyaDeviceAndDataPointId(device.Id, dataPointIndex));
 
-                    //There is no device with this data point code
+                    //There is no device with this data point
                     if (devId < 1)
                     {
                         lock (pluginData.CachedDataPointsChanged)
                         {
-                            if (!pluginData.CachedDataPointsChanged.TryGetValue(device.Id, out var cachedchanges))
+                            if (!pluginData.CachedDataPointsChanged.TryGetValue(device.Id, out var cachedChanges))
                             {
                                 // Before a new device is added, the oldest entries by enumeration
                                 // order are removed until the count is at most MAX_CACHED_DEVICES;
@@ -170,16 +168,16 @@ namespace HSPI_RendarenTuya
                                 {
                                     pluginData.CachedDataPointsChanged.Remove(pluginData.CachedDataPointsChanged.First().Key);
                                 }
-                                cachedchanges = pluginData.CachedDataPointsChanged[device.Id] = new List<Tuple<int, object, object>>();
+                                cachedChanges = pluginData.CachedDataPointsChanged[device.Id] = new List<Tuple<int, object, object>>();
                             }
                             // The whole batch is appended, not just this data point, so a batch
                             // with several unmapped points is added once per unmapped point.
-                            ((List<Tuple<int, object, object>>)cachedchanges).AddRange(DataPointsChanged);
+                            ((List<Tuple<int, object, object>>)cachedChanges).AddRange(dataPointsChanged);
                             // Oldest changes are dropped first, so each device keeps only its last
                             // MAX_CACHED_DATAPOINTS entries.
-                            while (cachedchanges.Count > MAX_CACHED_DATAPOINTS)
+                            while (cachedChanges.Count > MAX_CACHED_DATAPOINTS)
                             {
-                                cachedchanges.RemoveAt(0);
+                                cachedChanges.RemoveAt(0);
                             }
                         }
                         continue;

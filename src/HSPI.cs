@@ -298,15 +298,15 @@ namespace HSPI_RendarenTuya
                     string[] splitRow = row.Split(new char[] { '=' }, 2);
                     if (splitRow.Length == 2)
                     {
-                        string accountid = splitRow[0];
+                        string accountId = splitRow[0];
                         string storedValue = splitRow[1];
                         if (!string.IsNullOrWhiteSpace(storedValue))
                         {
                             string byteString = TuyaSmart.Util.Base64.DecodeFrom64(storedValue);
-                            string encryptPass = GetEncryptionKeyStringForIniFile(accountid);
-                            string xlsPass = HS.DecryptString(byteString, encryptPass, "");
+                            string encryptKey = GetEncryptionKeyStringForIniFile(accountId);
+                            string storageString = HS.DecryptString(byteString, encryptKey, "");
 
-                            var tuyaCreds = TuyaSmart.TuyaCredentials.FromStorageString(xlsPass);
+                            var tuyaCreds = TuyaSmart.TuyaCredentials.FromStorageString(storageString);
                             // An account whose stored credentials cannot be parsed is skipped
                             // entirely, including its settings section.
                             if (tuyaCreds != null)
@@ -314,9 +314,9 @@ namespace HSPI_RendarenTuya
                                 Dictionary<string, string> settings = new Dictionary<string, string>();
 
                                 // Get all of the account settings
-                                foreach (string account in HS.GetINISectionEx(accountid, IniFileName()))
+                                foreach (string settingRow in HS.GetINISectionEx(accountId, IniFileName()))
                                 {
-                                    string[] data = account.Split(new char[] { '=' }, 2);
+                                    string[] data = settingRow.Split(new char[] { '=' }, 2);
                                     if (data.Length == 2 && !string.IsNullOrWhiteSpace(data[0]) && !string.IsNullOrWhiteSpace(data[1]))
                                     {
                                         // Keys beginning "Enc" are decrypted with the same
@@ -326,7 +326,7 @@ namespace HSPI_RendarenTuya
                                         {
                                             // Encrypted settings are stored individually encrypted
                                             string decode64 = TuyaSmart.Util.Base64.DecodeFrom64(data[1]);
-                                            string decrypted = HS.DecryptString(decode64, encryptPass, "");
+                                            string decrypted = HS.DecryptString(decode64, encryptKey, "");
                                             // A repeated key keeps its last value.
                                             settings[data[0]] = decrypted;
                                         }
@@ -339,7 +339,7 @@ namespace HSPI_RendarenTuya
 
                                 // A duplicate account ID (case-insensitive) throws here. Like a
                                 // row that cannot be decoded, it is logged and the next row is read.
-                                accounts.Add(accountid, new Account(tuyaCreds, settings));
+                                accounts.Add(accountId, new Account(tuyaCreds, settings));
                             }
                         }
                     }

@@ -221,10 +221,10 @@ namespace HSPI_RendarenTuya
                 return result;
             }
             // Also accepts "0" and "1". Other numbers fall back to the default.
-            if (Int32.TryParse(value, out int result2))
+            if (Int32.TryParse(value, out int number))
             {
-                if (result2 >= 0 && result2 <= 1)
-                    return (result2 == 0 ? false : true);
+                if (number >= 0 && number <= 1)
+                    return (number == 0 ? false : true);
             }
             return defaultValue;
         }
@@ -237,12 +237,12 @@ namespace HSPI_RendarenTuya
             {
                 return result;
             }
-            if (Int32.TryParse(value, out int result2))
+            if (Int32.TryParse(value, out int number))
             {
                 // "-1" means explicitly unset (null), distinct from a missing value, which returns
                 // defaultValue.
-                if (result2 >= -1 && result2 <= 1)
-                    return (result2 == -1 ? (bool?)null : result2 == 0 ? false : true);
+                if (number >= -1 && number <= 1)
+                    return (number == -1 ? (bool?)null : number == 0 ? false : true);
             }
             return defaultValue;
         }
@@ -418,11 +418,11 @@ namespace HSPI_RendarenTuya
                 return true;
             }
         }
-        internal bool RemoveAccount(string? AccountId)
+        internal bool RemoveAccount(string? accountId)
         {
             lock (AccountList)
             {
-                return AccountList.Remove(AccountId ?? "");
+                return AccountList.Remove(accountId ?? "");
             }
         }
     }
@@ -465,10 +465,10 @@ namespace HSPI_RendarenTuya
                 return false;
             lock (AccountMap)
             {
-                bool flag = AccountMap.Remove(accountId);
-                if (flag)
+                bool removed = AccountMap.Remove(accountId);
+                if (removed)
                     ClearIdToDeviceCache();
-                return flag;
+                return removed;
             }
         }
         internal TuyaSmart.Device.TuyaDevices? GetTuyaDevices(string? accountId)
